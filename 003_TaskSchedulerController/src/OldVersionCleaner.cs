@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+
+namespace TaskSchedulerController
+{
+	/// <summary>
+	/// Removes old (pre <see cref="MaxOldVersion"/>) CalreLor installations
+	/// </summary>
+	internal static class OldVersionCleaner
+	{
+		private const string CompanyFolder = "CalreLor";
+		private const string MainExecutable = "WelmeRix.exe";
+		private static readonly Version MinOldVersion = new Version(0, 0, 0, 0);
+		private static readonly Version MaxOldVersion = new Version(23, 2, 0, 0);
+
+		/// <summary>
+		/// Returns the number of folders actually deleted, 0 when none were found.
+		/// </summary>
+		internal static int RemoveOldVersions()
+		{
+			return RemoveDirectories(FindOldVersions());
+		}
+
+		private static IEnumerable<string> FindOldVersions()
+		{
+			return Directory.EnumerateFiles(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), MainExecutable, SearchOption.AllDirectories)
+					.Concat(Directory.EnumerateFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), CompanyFolder), MainExecutable, SearchOption.AllDirectories))
+					.Where(f =>
+							!Version.TryParse(FileVersionInfo.GetVersionInfo(f)?.FileVersion, out var version) ||
+							version > MinOldVersion && version < MaxOldVersion)
+					.Select(f => Path.GetDirectoryName(f))
+					.ToList()
+				;
+		}
+
+		private static int RemoveDirectories(IEnumerable<string> directories)
+		{
+			var removed = 0;
+
+			// Only the folder holding each executable is deleted; failures such as locked files
+			// are skipped and not counted.
+			if (directories != null)
+			{
+				foreach (var directory in directories)
+				{
+					try
+					{
+						Directory.Delete(directory, true);
+						removed++;
+					}
+					catch
+					{
+					}
+				}
+			}
+
+			return removed;
+		}
+	}
+}
