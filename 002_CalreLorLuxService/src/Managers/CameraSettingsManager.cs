@@ -11,7 +11,7 @@ using Device.Interfaces;
 namespace CalreLor.LuxService.Managers
 {
     /// <summary>
-    /// Keeps one camera setup per colour channel (green, red, blue) and the one in use; all changes
+    /// Keeps one camera setup per colour channel (green, red, brightfield) and the one in use; all changes
     /// to these go through _lock.
     /// </summary>
     public class CameraSettingsManager : IDisposable
@@ -56,7 +56,7 @@ namespace CalreLor.LuxService.Managers
                 }
 
                 // Throws if no stored setup has this channel; the list only ever holds green, red
-                // and blue once populated.
+                // and brightfield once populated.
                 var newSettings = _availableCameraSettings.First(x => x.ColorChannel == colorChannel);
 
                 ActiveSettings = newSettings;
@@ -149,7 +149,7 @@ namespace CalreLor.LuxService.Managers
                         new CameraSettings(settings.Mode, settings.ImageSize, settings.Exposure,
                             settings.Gain, settings.Gamma, settings.Brightness, settings.FocusOffset, ColorChannel.Red, false),
                         new CameraSettings(settings.Mode, settings.ImageSize, settings.Exposure,
-                            settings.Gain, settings.Gamma, settings.Brightness, settings.FocusOffset, ColorChannel.Blue, false)
+                            settings.Gain, settings.Gamma, settings.Brightness, settings.FocusOffset, ColorChannel.Brightfield, false)
                     };
 
                     ActiveSettings = _availableCameraSettings.First(x => x.ColorChannel == settings.ColorChannel);

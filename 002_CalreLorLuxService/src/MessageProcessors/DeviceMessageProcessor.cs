@@ -46,6 +46,7 @@ namespace CalreLor.LuxService.MessageProcessors
         private bool _isLiveStreamEnabled;
         private bool _isZoomed;
         private int _queueLength;
+        private FluoLedTemperatureState _fluoLedTemperatureState;
         /// <summary>
         /// Starts inactive so that camera and channel commands are accepted before the first
         /// experiment state arrives.
@@ -214,6 +215,21 @@ namespace CalreLor.LuxService.MessageProcessors
                             _queueLength = queueLength;
                         }
                     }));
+            _subscriptions.Add(
+                _device.FluoLedTemperatureState
+                    .Subscribe(state =>
+                    {
+                        if (_deviceInfo.HasFluo || _applicationInformation.HasFlag(StandardFeatureFlags.ForceFluo))
+                        {
+                            if (state.HasOverheated != _fluoLedTemperatureState.HasOverheated)
+                                ConcurrentQueueService.EnqueueServerMessage(
+                                    MessageBuilder.BuildOverheatStatusChangeMessage(DeviceRef, state.HasOverheated));
+                            if (state.PowerPluggedIn != _fluoLedTemperatureState.PowerPluggedIn)
+                                ConcurrentQueueService.EnqueueServerMessage(
+                                    MessageBuilder.BuildFluoPowerlineChangeMessage(DeviceRef, state.PowerPluggedIn));
+                        }
+                        _fluoLedTemperatureState = state;
+                    }));
 // create a disposable for _isZoomed by using the _device.CurrentCameraSetting
             _subscriptions.Add(
             _device.CurrentCameraSetting
@@ -234,6 +250,9 @@ namespace CalreLor.LuxService.MessageProcessors
             switch (message)
             {
                 case ActivateMessage _:
+                    break;
+                case ResetOverheatStatusMessage _:
+                    _device.SetLedOff();
                     break;
                 case CameraSettingsMessage csMessage:
                     // Settings cannot be changed while an experiment runs, so its imaging stays
@@ -403,7 +422,8 @@ namespace CalreLor.LuxService.MessageProcessors
                         IsActive = _experimentState.IsActive,
                         ExperimentId = _experimentState.ExperimentId,
                         IsOnline = _experimentState.IsOnline,
-                        StartedAt = _experimentState.StartedAt
+                        StartedAt = _experimentState.StartedAt,
+                        ExperimentType = _experimentState.ExperimentType
                     }, _lastProjectId),
                     MessageBuilder.BuildSleepChangeMessage(DeviceRef, _isSleepModeActive),
                     MessageBuilder.BuildUploadChangeMessage(DeviceRef, _queueLength)
@@ -416,6 +436,9 @@ namespace CalreLor.LuxService.MessageProcessors
 
                 if (_deviceInfo.HasFluo || _applicationInformation.HasFlag(StandardFeatureFlags.ForceFluo))
                 {
+                    ConcurrentQueueService.EnqueueServerMessages(
+                        MessageBuilder.BuildOverheatStatusChangeMessage(DeviceRef, _fluoLedTemperatureState.HasOverheated),
+                        MessageBuilder.BuildFluoPowerlineChangeMessage(DeviceRef, _fluoLedTemperatureState.PowerPluggedIn));
                     var activeSettings = _cameraSettingsManager.ActiveSettings;
                     if (activeSettings != null)
                     {

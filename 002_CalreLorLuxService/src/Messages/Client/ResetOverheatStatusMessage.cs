@@ -1,4 +1,3 @@
-using CalreLor.LuxService.Messages.Base.Attributes;
 using CalreLor.LuxService.Messages.Client.Base;
 
 namespace CalreLor.LuxService.Messages.Client

@@ -1,4 +1,3 @@
-using CalreLor.LuxService.Messages.Base.Attributes;
 using CalreLor.LuxService.Messages.Server.Base;
 
 namespace CalreLor.LuxService.Messages.Server

@@ -141,6 +141,20 @@ namespace CalreLor.LuxService.Messages.Server.Helper
         /// <summary>
         /// The isActive argument goes into IsSleeping.
         /// </summary>
+        public static OverheatStatusChangeMessage BuildOverheatStatusChangeMessage(Device.Device.DeviceRef deviceRef, bool hasOverheated)
+            => new OverheatStatusChangeMessage
+            {
+                SerialNumber = deviceRef.Serial,
+                HasOverheated = hasOverheated
+            };
+
+        public static FluoPowerlineChangeMessage BuildFluoPowerlineChangeMessage(Device.Device.DeviceRef deviceRef, bool isPluggedIn)
+            => new FluoPowerlineChangeMessage
+            {
+                SerialNumber = deviceRef.Serial,
+                IsPluggedIn = isPluggedIn
+            };
+
         public static SleepChangeMessage BuildSleepChangeMessage(Device.Device.DeviceRef deviceRef, bool isActive)
             => new SleepChangeMessage
             {
