@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -19,7 +20,7 @@ namespace CalreLor.LuxService.Tests
     /// The service started as its Program starts it, in its own process, on a free loopback port,
     /// with the stand-ins' settings pointing into a temporary folder.
     /// </summary>
-    public sealed class LuxServiceProcess : IDisposable
+    public class LuxServiceProcess : IDisposable
     {
         private readonly Process _process;
 
@@ -124,30 +125,27 @@ namespace CalreLor.LuxService.Tests
             Socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None);
 
         /// <summary>The next message of that type (and device), skipping others; fails after the timeout.</summary>
-        public JObject Next(string type, string serial = null, Func<JObject, bool> where = null, int seconds = 10)
+        public JObject Next(string type, string serial = null, Func<JObject, bool> where = null, double seconds = 10)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (_received.TryTake(out var message, deadline - DateTime.UtcNow > TimeSpan.Zero ? deadline - DateTime.UtcNow : TimeSpan.Zero))
-            {
-                var payload = (JObject)message["payload"];
-                if ((string)message["type"] == type && (serial == null || (string)payload["serialNumber"] == serial) && (where == null || where(payload)))
-                {
-                    return payload;
-                }
-            }
-            throw new TimeoutException($"no {type} within {seconds} s");
+            var message = During(seconds, m => (string)m["type"] == type && (serial == null || (string)m["payload"]["serialNumber"] == serial)
+                && (where == null || where((JObject)m["payload"])));
+            return (JObject)message.LastOrDefault()?["payload"] ?? throw new TimeoutException($"no {type} within {seconds} s");
         }
 
-        /// <summary>All messages for the given time.</summary>
-        public List<JObject> During(double seconds)
+        /// <summary>The messages of the given time, up to the first that matches the condition, if one is given.</summary>
+        public List<JObject> During(double seconds, Func<JObject, bool> until = null)
         {
             var all = new List<JObject>();
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
             while (_received.TryTake(out var message, deadline - DateTime.UtcNow > TimeSpan.Zero ? deadline - DateTime.UtcNow : TimeSpan.Zero))
             {
                 all.Add(message);
+                if (until?.Invoke(message) == true)
+                {
+                    return all;
+                }
             }
-            return all;
+            return until == null ? all : new List<JObject>();
         }
 
         public void Dispose()
