@@ -35,7 +35,7 @@ namespace TaskSchedulerController
 					var taskAppender = new ScheduledTaskAppender();
 
 					Console.WriteLine("Checking (and removing) existing scheduled task");
-					var removeState = taskAppender.RemoveExistingTaskIfExists(watchdogProcessName);
+					var removeState = taskAppender.RemoveExistingTaskIfExists(watchdogTaskName);
 					Console.WriteLine(
 						removeState == TaskRemoveState.Removed ? "  Task was removed" :
 						removeState == TaskRemoveState.UpToDate ? "  Newer/current version of task is present, removal not needed" :
@@ -46,9 +46,8 @@ namespace TaskSchedulerController
 					if (removeState != TaskRemoveState.UpToDate)
 					{
 						EndProcess(mainAppProcessName);
-						// The watchdog process is looked up by the task name argument, not by the
-						// watchdog process name.
-						EndProcess(watchdogTaskName);
+						// The watchdog process is looked up by the watchdog process name.
+						EndProcess(watchdogProcessName);
 
 						if (pathToExecutable != null)
 						{
@@ -57,7 +56,7 @@ namespace TaskSchedulerController
 							Console.WriteLine(removeVersionCount == 0 ? "  No legacy versions detected" : $"  {removeVersionCount} legacy version(s) removed");
 
 							Console.WriteLine("Creating scheduled task");
-							taskAppender.AddWatchdog(watchdogProcessName, pathToExecutable);
+							taskAppender.AddWatchdog(watchdogTaskName, pathToExecutable);
 							Console.WriteLine("  Scheduled task created");
 						}
 					}	
