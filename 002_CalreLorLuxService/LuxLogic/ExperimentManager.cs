@@ -1,8 +1,11 @@
 using System;
 using System.Reactive.Linq;
-using System.Reactive.Subjects;
 using CalreLor.LuxLogic.Experiments.Interfaces;
+using CalreLor.LuxLogic.Files.Interfaces;
+using Device.Cameras.Settings;
 using Device.Interfaces;
+using ImageProcessing;
+using Logging.Interfaces;
 
 namespace CalreLor.LuxLogic.Experiments.Interfaces
 {
@@ -19,31 +22,36 @@ namespace CalreLor.LuxLogic.Experiments.Interfaces
 
 namespace CalreLor.LuxLogic.Experiments
 {
-    public class ExperimentManager : IExperimentManager, IDisposable
+    /// <summary>
+    /// Runs the experiments of one device: each snapshot sends the channel's settings to the device and
+    /// takes its next frame.
+    /// </summary>
+    public class ExperimentManager : ExperimentManagerBase<CameraSettings>, IExperimentManager
     {
+        private static readonly TimeSpan FrameTimeout = TimeSpan.FromSeconds(10);
         private readonly IReactiveDevice _device;
-        private readonly BehaviorSubject<ExperimentState> _state = new BehaviorSubject<ExperimentState>(Experiments.ExperimentState.InActive);
-        private readonly Subject<string> _snapshotSaved = new Subject<string>();
-        private readonly BehaviorSubject<int> _queueLength = new BehaviorSubject<int>(0);
 
-        public ExperimentManager(IReactiveDevice device)
+        public ExperimentManager(IReactiveDevice device, ISnapshotManager snapshotManager, ILogger logger)
+            : base(snapshotManager, logger)
         {
             _device = device;
         }
 
-        public IObservable<ExperimentState> ExperimentState => _state.AsObservable();
-        public IObservable<string> SnapshotSaved => _snapshotSaved.AsObservable();
-        public IObservable<int> QueueLength => _queueLength.AsObservable();
+        protected override string SerialNumber => _device.DeviceInfo.Where(info => info.IsValid).Take(1).Wait().SerialNumber;
 
-        public void StartOnline(ExperimentSettings settings) => throw new NotImplementedException();
-        public void StartOffline(ExperimentSettings settings) => throw new NotImplementedException();
-        public void Stop() => throw new NotImplementedException();
+        public void StartOnline(ExperimentSettings settings) => Start(settings, true);
 
-        public void Dispose()
+        public void StartOffline(ExperimentSettings settings) => Start(settings, false);
+
+        protected override CameraImage TakeSnapshot(CameraSettings channel)
         {
-            _state.Dispose();
-            _snapshotSaved.Dispose();
-            _queueLength.Dispose();
+            if (channel != null)
+            {
+                _device.SetNewSettings(channel);
+            }
+            return _device.ImageStream.Where(image => image != null).Take(1).Timeout(FrameTimeout).Wait();
         }
+
+        protected override string GetChannelName(CameraSettings channel) => channel?.ColorChannel.ToString() ?? base.GetChannelName(channel);
     }
 }

@@ -85,6 +85,21 @@ namespace CalreLor.LuxService.Tests
         }
     }
 
+    public class OverheatTests
+    {
+        [Fact]
+        public async Task ResetOverheatStatus_ClearsTheOverheatOfTheFluorescenceLed()
+        {
+            using var service = new LuxServiceProcess("O1:fluo", new Dictionary<string, string> { ["CALRELOR_LED_OVERHEAT_SECONDS"] = "1" });
+            using var client = await service.Connect();
+            Assert.True((bool)client.Next("FLUO_POWERLINE_CHANGE", "O1")["isPluggedIn"]);
+            await client.Send("COLOR_CHANNEL", new { serialNumber = "O1", colorChannel = "GREEN" });
+            client.Next("OVERHEAT_STATUS_CHANGE", "O1", p => (bool)p["hasOverheated"]);
+            await client.Send("RESET_OVERHEAT_STATUS", new { serialNumber = "O1" });
+            client.Next("OVERHEAT_STATUS_CHANGE", "O1", p => !(bool)p["hasOverheated"]);
+        }
+    }
+
     public class SleepTests
     {
         [Fact]

@@ -39,7 +39,8 @@ namespace CalreLor.LuxService.Tests
             start.Environment["CALRELOR_DEVICES"] = devices;
             start.Environment["CALRELOR_POWER_SUPPLY"] = Path.Combine(Folder, "power");
             start.Environment["HOME"] = Folder;
-            foreach (var setting in settings ?? new Dictionary<string, string>())
+            Settings = settings ?? new Dictionary<string, string>();
+            foreach (var setting in Settings)
             {
                 start.Environment[setting.Key] = setting.Value;
             }
@@ -48,6 +49,7 @@ namespace CalreLor.LuxService.Tests
             _process.BeginOutputReadLine();
         }
 
+        public IDictionary<string, string> Settings { get; }
         public string Folder { get; }
         public int Port { get; }
         public StringBuilder Output { get; } = new StringBuilder();
@@ -103,7 +105,10 @@ namespace CalreLor.LuxService.Tests
                 _process.WaitForExit();
             }
             Http.Dispose();
-            Directory.Delete(Folder, true);
+            foreach (var folder in Settings.Values.Append(Folder).Where(Directory.Exists))
+            {
+                Directory.Delete(folder, true);
+            }
         }
     }
 

@@ -41,7 +41,8 @@ namespace CalreLor.LuxService.Tests
             AssertInOrder(greeting.Take(3), "CONNECTED", "CHARGER_CHANGE", "NETWORK_CHANGE");
             var fluo = greeting.Where(m => (string)m["payload"]["serialNumber"] == "F1").ToList();
             AssertInOrder(fluo, "DEVICE_CHANGE", "LIVE_STREAM_CHANGE", "EXPERIMENT_CHANGE", "SLEEP_CHANGE", "UPLOAD_CHANGE",
-                "TEMPERATURE_CHANGE", "FOCUS_CHANGE", "ZOOM_CHANGE", "COLOR_CHANNEL_CHANGE", "CAMERA_SETTINGS_CHANGE");
+                "TEMPERATURE_CHANGE", "FOCUS_CHANGE", "ZOOM_CHANGE", "OVERHEAT_STATUS_CHANGE", "FLUO_POWERLINE_CHANGE",
+                "COLOR_CHANNEL_CHANGE", "CAMERA_SETTINGS_CHANGE");
             Assert.True((bool)fluo[0]["payload"]["hasFluo"]);
             Assert.Equal(520, (int)fluo[0]["payload"]["pixelsPerMM"]);
             var plain = greeting.Where(m => (string)m["payload"]["serialNumber"] == "P1").Select(m => (string)m["type"]).ToList();
