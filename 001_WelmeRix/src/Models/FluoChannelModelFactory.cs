@@ -37,7 +37,7 @@ namespace WelmeRix.Models
             // clamped to the given or CameraSettings ranges here.
             return new FluoChannelModel(
                 name: "Brightfield",
-                channel: LedChannel.Brightfield,
+                ledChannel: LedChannel.Brightfield,
                 cameraMode: cameraMode,
                 imageSize: imageSize,
                 exposureMinimum: exposureMinimum,
@@ -46,18 +46,18 @@ namespace WelmeRix.Models
                 brightnessMinimum: brightnessMinimum,
                 brightnessMaximum: brightnessMaximum,
                 brightness: brightness,
-                isGainSupported: false,
+                isGainEnabled: false,
                 gainMinimum: 0,
                 gainMaximum: 0,
                 gain: 0,
-                isGammaSupported: false,
+                isGammaEnabled: false,
                 gammaMinimum: CameraSettings.MinimumGamma,
                 gammaMaximum: CameraSettings.MaximumGamma,
                 gamma: gamma.GetValueOrDefault(DefaultGamma),
                 focusOffset: focusOffset.GetValueOrDefault(DefaultFocusOffset),
                 focusOffsetMinimum: CameraSettings.MinimumFocusOffset,
                 focusOffsetMaximum: CameraSettings.MaximumFocusOffset,
-                isEnabled: false);
+                useInExperiment: false);
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace WelmeRix.Models
             // gain falls back to DefaultGain.
             return new FluoChannelModel(
                 name: "Red",
-                channel: LedChannel.Red,
+                ledChannel: LedChannel.Red,
                 cameraMode: cameraMode,
                 imageSize: imageSize,
                 exposureMinimum: exposureMinimum,
@@ -79,25 +79,25 @@ namespace WelmeRix.Models
                 brightnessMinimum: brightnessMinimum,
                 brightnessMaximum: brightnessMaximum,
                 brightness: brightness,
-                isGainSupported: true,
+                isGainEnabled: true,
                 gainMinimum: CameraSettings.MinimumGain,
                 gainMaximum: CameraSettings.MaximumGain,
                 gain: gain.GetValueOrDefault(DefaultGain),
-                isGammaSupported: true,
+                isGammaEnabled: true,
                 gammaMinimum: CameraSettings.MinimumGamma,
                 gammaMaximum: CameraSettings.MaximumGamma,
                 gamma: gamma.GetValueOrDefault(DefaultGamma),
                 focusOffset: focusOffset.GetValueOrDefault(DefaultFocusOffset),
                 focusOffsetMinimum: CameraSettings.MinimumFocusOffset,
                 focusOffsetMaximum: CameraSettings.MaximumFocusOffset,
-                isEnabled: false);
+                useInExperiment: false);
         }
 
         internal static FluoChannelModel CreateGreen(double exposureMinimum, double exposureMaximum, CameraMode cameraMode, ImageSize imageSize, int brightnessMinimum, int brightnessMaximum, int brightness, double? exposure = null, int? gain = null, double? gamma = null, double? focusOffset = null)
         {
             return new FluoChannelModel(
                 name: "Green",
-                channel: LedChannel.Green,
+                ledChannel: LedChannel.Green,
                 cameraMode: cameraMode,
                 imageSize: imageSize,
                 exposureMinimum: exposureMinimum,
@@ -106,18 +106,18 @@ namespace WelmeRix.Models
                 brightnessMinimum: brightnessMinimum,
                 brightnessMaximum: brightnessMaximum,
                 brightness: brightness,
-                isGainSupported: true,
+                isGainEnabled: true,
                 gainMinimum: CameraSettings.MinimumGain,
                 gainMaximum: CameraSettings.MaximumGain,
                 gain: gain.GetValueOrDefault(DefaultGain),
-                isGammaSupported: true,
+                isGammaEnabled: true,
                 gammaMinimum: CameraSettings.MinimumGamma,
                 gammaMaximum: CameraSettings.MaximumGamma,
                 gamma: gamma.GetValueOrDefault(DefaultGamma),
                 focusOffset: focusOffset.GetValueOrDefault(DefaultFocusOffset),
                 focusOffsetMinimum: CameraSettings.MinimumFocusOffset,
                 focusOffsetMaximum: CameraSettings.MaximumFocusOffset,
-                isEnabled: false);
+                useInExperiment: false);
         }
     }
 }

@@ -7,7 +7,6 @@ using System.Windows;
 using Caliburn.Micro;
 using WelmeRix.Helpers;
 using WelmeRix.ViewModels.Interfaces;
-using WelmeRix.ViewModels.Types;
 using NetworkAnalytics.DataTypes;
 using NetworkAnalytics.Interfaces;
 using ServerAccess.Interfaces;

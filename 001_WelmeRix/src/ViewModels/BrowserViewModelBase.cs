@@ -8,7 +8,6 @@ using Caliburn.Micro;
 using WelmeRix.Browser;
 using WelmeRix.Browser.Interfaces;
 using WelmeRix.ViewModels.Interfaces;
-using WelmeRix.ViewModels.Types;
 using Logging.Interfaces;
 using WelmeRix.Helpers;
 

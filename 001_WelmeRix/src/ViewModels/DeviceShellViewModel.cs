@@ -6,7 +6,6 @@ using CalreLor.Device.Interfaces;
 using WelmeRix.Helpers;
 using WelmeRix.ViewModels.Commands;
 using WelmeRix.ViewModels.Interfaces;
-using WelmeRix.ViewModels.Types;
 using Logging.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 using System.Management.Instrumentation;

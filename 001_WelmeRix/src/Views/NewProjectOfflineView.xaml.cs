@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using WelmeRix.Models.FluorescentChannelConfig;
-using WelmeRix.Themes;
 
 namespace WelmeRix.Views
 {

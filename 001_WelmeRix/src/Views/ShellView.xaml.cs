@@ -1,4 +1,3 @@
-using WelmeRix.Themes;
 using System.Windows;
 using System.Windows.Controls;
 
