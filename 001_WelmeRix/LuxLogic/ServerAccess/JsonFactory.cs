@@ -18,7 +18,7 @@ namespace CalreLor.LuxLogic.ServerAccess.JsonObjects
         }
 
         // The enum holds several names for one LED, so its own ToString can't be relied on.
-        private static string ChannelName(LedChannel channel)
+        internal static string ChannelName(LedChannel channel)
         {
             switch (channel)
             {
