@@ -24,6 +24,8 @@ namespace CalreLor.LuxService.Tests
     {
         private readonly Process _process;
 
+        static LuxServiceProcess() => ThreadPool.SetMinThreads(64, 64);
+
         public LuxServiceProcess(string devices, IDictionary<string, string> settings = null, params string[] args)
         {
             Folder = Directory.CreateTempSubdirectory("luxservice").FullName;
@@ -45,7 +47,13 @@ namespace CalreLor.LuxService.Tests
                 start.Environment[setting.Key] = setting.Value;
             }
             _process = Process.Start(start);
-            _process.OutputDataReceived += (_, e) => Output.Append(e.Data + "\n");
+            _process.OutputDataReceived += (_, e) =>
+            {
+                lock (Output)
+                {
+                    Output.Append(e.Data + "\n");
+                }
+            };
             _process.BeginOutputReadLine();
         }
 
@@ -53,16 +61,29 @@ namespace CalreLor.LuxService.Tests
         public string Folder { get; }
         public int Port { get; }
         public StringBuilder Output { get; } = new StringBuilder();
+        public string Log { get { lock (Output) { return Output.ToString(); } } }
         public HttpClient Http { get; } = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         public string Url(string path) => $"http://127.0.0.1:{Port}/luxservice{path}";
 
+        /// <summary>A free port below Linux's ephemeral range, so that no outgoing connection takes it meanwhile.</summary>
         public static int FreePort()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            while (true)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, Random.Shared.Next(20000, 32000));
+                try
+                {
+                    listener.Start();
+                    return ((IPEndPoint)listener.LocalEndpoint).Port;
+                }
+                catch (SocketException)
+                {
+                }
+                finally
+                {
+                    listener.Stop();
+                }
+            }
         }
 
         public void SetPower(bool online)
@@ -74,19 +95,14 @@ namespace CalreLor.LuxService.Tests
 
         public async Task<WsClient> Connect()
         {
-            for (var attempt = 0; ; attempt++)
+            for (var waited = 0; !Log.Contains("HTTP Listener active"); waited++)
             {
-                var socket = new ClientWebSocket();
-                try
-                {
-                    await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{Port}/luxservice"), CancellationToken.None);
-                    return new WsClient(socket);
-                }
-                catch (WebSocketException) when (attempt < 100 && !_process.HasExited)
-                {
-                    await Task.Delay(200);
-                }
+                Assert.True(waited < 600 && !_process.HasExited, "the service did not start:\n" + Log);
+                await Task.Delay(100);
             }
+            var socket = new ClientWebSocket();
+            await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{Port}/luxservice"), CancellationToken.None);
+            return new WsClient(socket);
         }
 
         /// <summary>SIGTERM, as a service manager stops it; returns the exit code.</summary>

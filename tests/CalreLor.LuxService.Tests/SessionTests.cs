@@ -19,7 +19,7 @@ namespace CalreLor.LuxService.Tests
 
         public SessionTests(Service service) => _service = service;
 
-        public static void AssertInOrder(IEnumerable<JObject> messages, params string[] types)
+        private static void AssertInOrder(IEnumerable<JObject> messages, params string[] types)
         {
             var seen = messages.Select(m => (string)m["type"]).ToList();
             var position = 0;
@@ -34,7 +34,8 @@ namespace CalreLor.LuxService.Tests
         public async Task Connect_GreetsWithEachDevicesState_AndAnswersWhatItCannotProcessWithError()
         {
             using var client = await _service.Connect();
-            var greeting = client.During(2);
+            var greeting = client.During(10, m => (string)m["type"] == "ZOOM_CHANGE" && (string)m["payload"]["serialNumber"] == "P1");
+            greeting.AddRange(client.During(0.5));
 
             Assert.Equal("CONNECTED", (string)greeting[0]["type"]);
             Assert.Equal("CalreLor.LuxService", (string)greeting[0]["payload"]["name"]);
@@ -100,7 +101,7 @@ namespace CalreLor.LuxService.Tests
                 client.Next("DEVICE_CHANGE", "P1");
             }
             Assert.Equal(0, service.Stop());
-            Assert.Contains("MessageProcessingService stopped successfully.", service.Output.ToString());
+            Assert.Contains("MessageProcessingService stopped successfully.", service.Log);
         }
     }
 }
