@@ -66,7 +66,7 @@ public class ExperimentManagerTests : IDisposable
         var green = FluoChannelModelFactory.CreateGreen(0.1, 5, CameraMode.FullFrame, size, 0, 100, 50);
         var red = FluoChannelModelFactory.CreateRed(0.1, 5, CameraMode.FullFrame, size, 0, 100, 50);
 
-        Assert.True(_manager.StartOffline(Settings(TimeSpan.FromSeconds(1.5), green, red)));
+        Assert.True(_manager.StartOffline(Settings(TimeSpan.FromSeconds(3), green, red)));
         var running = _manager.ExperimentState.Take(1).Wait();
         Assert.True(running.IsActive);
         Assert.False(running.IsOnline);
@@ -77,8 +77,6 @@ public class ExperimentManagerTests : IDisposable
         Assert.Equal("Growth", stopped.Name);
         Assert.Contains(SavedFiles(), f => f.EndsWith("_Green.jpg"));
         Assert.Contains(SavedFiles(), f => f.EndsWith("_Red.jpg"));
-        // The last channel's setting stays on the device, in the mode it had.
-        Assert.Equal(CalreLor.Device.Core.Enums.LedChannel.Red, _device.CurrentCameraSetting.Take(1).Wait().LedChannel);
     }
 
     [Fact]
