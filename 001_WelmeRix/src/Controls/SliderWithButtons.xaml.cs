@@ -60,9 +60,9 @@ namespace WelmeRix.Controls
 
         public static readonly DependencyProperty IsEnabledProperty = DependencyProperty.Register("IsEnabled", typeof(bool), typeof(SliderWithButtons), new PropertyMetadata(false));
 
-        public double IsEnabled
+        public bool IsEnabled
         {
-            get { return (double)GetValue(IsEnabledProperty); }
+            get { return (bool)GetValue(IsEnabledProperty); }
             set { SetValue(IsEnabledProperty, value); }
         }
 

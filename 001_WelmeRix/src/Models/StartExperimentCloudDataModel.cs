@@ -27,7 +27,7 @@ namespace WelmeRix.Models
         /// Only name is null-checked. Guid.Empty and zero or negative second counts are accepted as
         /// given.
         /// </summary>
-        public StartExperimentCloudDataModel(string name, Guid experimentId, Guid experimentSecret, int snapshotIntervalInSeconds, int autoStopInSeconds, Lux3ExperimentType experimentType)
+        public StartExperimentCloudDataModel(string name, Guid experimentId, Guid experimentSecret, int snapshotIntervalInSeconds, int autoStopInSeconds, Lux3ExperimentType lux3ExperimentType)
         {
             // A null name throws ArgumentNullException before any property is set.
             Name = name ?? throw new ArgumentNullException(nameof(name));
@@ -35,7 +35,7 @@ namespace WelmeRix.Models
             ExperimentSecret = experimentSecret;
             SnapshotIntervalInSeconds = snapshotIntervalInSeconds;
             AutoStopInSeconds = autoStopInSeconds;
-            Lux3ExperimentType = experimentType;
+            Lux3ExperimentType = lux3ExperimentType;
         }
 
         #endregion

@@ -86,7 +86,7 @@ namespace WelmeRix.ViewModels
                         // the capture settings and the saved fluo config are cleared, and the app
                         // returns to the idle live view.
                         if (state.IsOnline) server.StopProject(state.ExperimentId, state.SerialNumber);
-                        IsExperimentOffline = hostConfig.Environment == ServerEnvironment.LocalhostTest;
+                        IsExperimentOffline = hostConfig.Environment == ServerEnvironment.Offline;
                         experimentConfigManager.ClearCaptureSettings();
                         settingsManager.ChangeSettingsAndSave(stg => { stg.FluoConfigValues = string.Empty; },
                             state.SerialNumber);
