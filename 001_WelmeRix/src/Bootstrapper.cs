@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using Caliburn.Micro;
 using CefSharp;
+using CalreLor.Device;
 using CalreLor.Device.Device;
 using CalreLor.Device.Device.Manager;
 using CalreLor.Device.Interfaces;
-using CalreLor.LuxLogic.Configuration;
 using CalreLor.LuxLogic.Experiments;
 using CalreLor.LuxLogic.Experiments.Interfaces;
 using CalreLor.LuxLogic.Files;
@@ -43,19 +44,48 @@ namespace WelmeRix
             Initialize();
         }
 
+        protected override object GetInstance(Type service, string key) => _serviceProvider.GetService(service);
+
+        protected override void OnStartup(object sender, StartupEventArgs e)
+        {
+            Cef.Initialize(new CefSettings());
+            _serviceProvider = ClientServices.Configure(new ServiceCollection(), e.Args).BuildServiceProvider();
+            _serviceProvider.GetRequiredService<IInternetConnectionStatusProvider>().Start(_serviceProvider.GetRequiredService<IHostConfig>().Url);
+            _watchdogFileRemover = new WatchdogFileRemover(_serviceProvider.GetRequiredService<ILogger>());
+            // The watchdog folder lies beside the images, in the program's data folder.
+            _watchdogFileRemover.Start(Path.Combine(Path.GetDirectoryName(FileSaver.ImageFolderPath), "Watchdog"));
+            DisplayRootViewFor<ShellViewModel>();
+        }
+
+        protected override void OnExit(object sender, EventArgs e)
+        {
+            _watchdogFileRemover?.Stop();
+            _watchdogFileRemover?.Dispose();
+            _serviceProvider?.GetRequiredService<IInternetConnectionStatusProvider>().Stop();
+            _serviceProvider?.Dispose();
+            Cef.Shutdown();
+        }
+    }
+
+    /// <summary>
+    /// The client's services, apart from the bootstrapper so that they load without WPF.
+    /// </summary>
+    internal static class ClientServices
+    {
         /// <summary>
         /// Root singletons, one scope per device (its claim, device, experiment, server and shell,
         /// which is also its navigation and wait feedback) and transient screens.
         /// </summary>
-        internal static IServiceCollection ConfigureServices(IServiceCollection services, IEnumerable<string> args)
+        internal static IServiceCollection Configure(IServiceCollection services, IEnumerable<string> args)
         {
-            var applicationInformation = new ApplicationInformation(args, new[] { StandardFeatureFlags.ForceFluo });
+            var applicationInformation = new ApplicationInformation(args, Enumerable.Empty<FeatureFlag>());
             var logger = new Logger(null, LogLevel.Debug);
             return services
                 .AddSingleton<IApplicationInformation>(applicationInformation)
                 .AddSingleton<ILogger>(logger)
                 .AddSingleton<IHostConfig>(GetHostConfig(applicationInformation, logger))
                 .AddSingleton<IProxySettings, ApplicationSettings>()
+                .AddSingleton(sp => GetProxyConfiguration(sp.GetRequiredService<IProxySettings>(), logger))
                 .AddSingleton<IInternetConnectionStatusProvider, InternetConnectionStatusProvider>()
                 .AddSingleton<ISettingsManager, SettingsManager>()
                 .AddSingleton<IFileSaver, FileSaver>()
@@ -80,6 +110,19 @@ namespace WelmeRix
                 .AddTransient<Browser404ViewModel>();
         }
 
+        private static ProxyConfiguration GetProxyConfiguration(IProxySettings settings, ILogger logger)
+        {
+            try
+            {
+                return new ProxyConfiguration(settings);
+            }
+            catch (ArgumentException ex)
+            {
+                logger.Error(ex, "Incorrect Proxy Configuration.");
+                return ProxyConfiguration.Empty;
+            }
+        }
+
         /// <summary>
         /// The environment named on the command line, else the default one.
         /// </summary>
@@ -91,25 +134,6 @@ namespace WelmeRix
             if (!string.IsNullOrWhiteSpace(environment))
                 logger.Error($"Unsupported environment '{environment}' requested. Using the default one.");
             return HostConfig.Default;
-        }
-
-        protected override object GetInstance(Type service, string key) => _serviceProvider.GetService(service);
-
-        protected override void OnStartup(object sender, StartupEventArgs e)
-        {
-            Cef.Initialize(new CefSettings());
-            _serviceProvider = ConfigureServices(new ServiceCollection(), e.Args).BuildServiceProvider();
-            _watchdogFileRemover = new WatchdogFileRemover(_serviceProvider.GetRequiredService<ILogger>());
-            _watchdogFileRemover.Start(Path.GetDirectoryName(FileSystem.FilePathInProgramData("watchdog", "watchdog")));
-            DisplayRootViewFor<ShellViewModel>();
-        }
-
-        protected override void OnExit(object sender, EventArgs e)
-        {
-            _watchdogFileRemover?.Stop();
-            _watchdogFileRemover?.Dispose();
-            _serviceProvider?.Dispose();
-            Cef.Shutdown();
         }
     }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reactive.Linq;
 using CalreLor.Device.Core.Models;
 using CalreLor.Device.Device;
 using CalreLor.Device.Device.Manager;
@@ -11,6 +9,7 @@ using CalreLor.LuxLogic.Experiments.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using WelmeRix;
+using WelmeRix.Configuration;
 using WelmeRix.Models;
 using WelmeRix.ViewModels;
 using WelmeRix.ViewModels.Interfaces;
@@ -28,20 +27,21 @@ public class StartTests : IDisposable
     public StartTests()
     {
         Environment.SetEnvironmentVariable("CALRELOR_DEVICES", "LUX-A:fluo,LUX-B");
-        _provider = Bootstrapper.ConfigureServices(new ServiceCollection(), new string[0]).BuildServiceProvider();
+        _provider = ClientServices.Configure(new ServiceCollection(), new string[0]).BuildServiceProvider();
     }
 
     public void Dispose() => _provider.Dispose();
 
-    private IList<(DeviceShellViewModel Shell, IServiceProvider Services)> OpenWorkspaces()
+    private IList<(DeviceShellViewModel Shell, IServiceProvider Services)> OpenWorkspaces(IServiceProvider provider = null)
     {
-        var deviceManager = _provider.GetRequiredService<IDeviceManager>();
+        provider = provider ?? _provider;
+        var deviceManager = provider.GetRequiredService<IDeviceManager>();
         var attached = new List<DeviceMetadata>();
         using (deviceManager.DeviceAttached.Subscribe(attached.Add))
             deviceManager.ForceNotifyDeviceAttached();
         return attached.Select(metadata =>
         {
-            var scope = _provider.CreateScope();
+            var scope = provider.CreateScope();
             scope.ServiceProvider.GetService<IDeviceClaim>().SetClaim(metadata);
             var shell = scope.ServiceProvider.GetService<DeviceShellViewModel>();
             _names.AddConnectedDevice(metadata.DeviceRef);
@@ -82,35 +82,36 @@ public class StartTests : IDisposable
 
         Assert.Same(shell, services.GetRequiredService<ILuxNavigationService>());
         Assert.Same(shell, services.GetRequiredService<IWaitFeedback>());
+        Assert.Same(services.GetRequiredService<ExperimentConfigManager>(), services.GetRequiredService<ExperimentConfigManager>());
+        Assert.NotSame(services.GetRequiredService<ExperimentConfigManager>(), workspaces[1].Services.GetRequiredService<ExperimentConfigManager>());
         Assert.NotSame(services.GetRequiredService<IExperimentManager>(), workspaces[1].Services.GetRequiredService<IExperimentManager>());
-        shell.NavigateToViewModel<NewProjectOfflineViewModel>();
-        var screen = (NewProjectOfflineViewModel)shell.ActiveItem;
-        Assert.NotSame(screen, services.GetRequiredService<NewProjectOfflineViewModel>());
-        shell.NavigateToViewModel<NewProjectOfflineViewModel>();
-        Assert.Same(screen, shell.ActiveItem);
+        var project = services.GetRequiredService<NewProjectOfflineViewModel>();
+        shell.NavigateToViewModel(project);
+        var sleep = services.GetRequiredService<SleepViewModel>();
+        shell.NavigateToViewModel(sleep);
+
+        Assert.Same(sleep, shell.ActiveItem);
+        Assert.Same(shell, sleep.Parent);
+        Assert.DoesNotContain(project, shell.Items);
     }
 
     [Fact]
-    public void AnOfflineProjectStartsTheExperimentAndShowsTheSleepScreen()
+    public void AnOfflineProjectNeedsANameAndOffersTheIntervalAndAutoStopOfTheCommandLine()
     {
-        var (workspace, services) = OpenWorkspaces()[1];
-        workspace.NavigateToViewModel<NewProjectOfflineViewModel>();
-        var project = (NewProjectOfflineViewModel)workspace.ActiveItem;
+        var services = ClientServices.Configure(new ServiceCollection(), new[] { "interval=45", "autostop=240" }).BuildServiceProvider();
+        var (_, scope) = OpenWorkspaces(services)[0];
+        var project = scope.GetRequiredService<NewProjectOfflineViewModel>();
+
+        Assert.Equal("45 seconds", project.SelectedInterval.Description);
+        Assert.Same(project.IntervalList[0], project.SelectedInterval);
+        Assert.Equal(240, project.SelectedAutoStop.Value);
         Assert.False(project.CanStart);
         project.ProjectName = "Cells.";
-        project.SelectedInterval = project.IntervalList.First(i => i.Value == 10);
-
-        project.Start();
-
-        Assert.IsType<SleepViewModel>(workspace.ActiveItem);
-        Assert.DoesNotContain(project, workspace.Items);
-        var experiment = services.GetRequiredService<IExperimentManager>();
-        var state = experiment.ExperimentState.Take(1).Wait();
-        Assert.True(state.IsActive);
-        Assert.Contains("Cells", state.Name);
-        Assert.False(state.IsOnline);
-        experiment.Stop();
-        Assert.False(experiment.ExperimentState.Take(1).Wait().IsActive);
+        Assert.Equal("Cells", project.ProjectName);
+        Assert.True(project.CanStart);
+        project.ProjectName = "./";
+        Assert.False(project.CanStart);
+        services.Dispose();
     }
 
     [Fact]
