@@ -73,8 +73,8 @@ namespace WelmeRix
     internal static class ClientServices
     {
         /// <summary>
-        /// Root singletons, one scope per device (its claim, device, experiment, server and shell,
-        /// which is also its navigation and wait feedback) and transient screens.
+        /// Root singletons, one scope per device (its claim, device, snapshots, experiment, server
+        /// and shell, which is also its navigation and wait feedback) and transient screens.
         /// </summary>
         internal static IServiceCollection Configure(IServiceCollection services, IEnumerable<string> args)
         {
@@ -95,6 +95,7 @@ namespace WelmeRix
 
                 .AddScoped<IDeviceClaim, DeviceClaim>()
                 .AddScoped<IReactiveDevice, ReactiveDevice>()
+                .AddScoped<ISnapshotManager, SnapshotManager>()
                 .AddScoped<IExperimentManager, ExperimentManager>()
                 .AddScoped<IServerWrapperLux, ServerWrapperLux>()
                 .AddScoped<DeviceShellViewModel>()
