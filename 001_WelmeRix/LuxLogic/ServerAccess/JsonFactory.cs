@@ -1,5 +1,4 @@
 using CalreLor.Device.Core.Enums;
-using CalreLor.LuxLogic.ServerAccess.JsonObjects;
 
 namespace CalreLor.LuxLogic.ServerAccess.JsonObjects
 {
