@@ -30,7 +30,11 @@ public class StartTests : IDisposable
         _provider = ClientServices.Configure(new ServiceCollection(), new string[0]).BuildServiceProvider();
     }
 
-    public void Dispose() => _provider.Dispose();
+    public void Dispose()
+    {
+        _provider.Dispose();
+        Environment.SetEnvironmentVariable("CALRELOR_DEVICES", null);
+    }
 
     private IList<(DeviceShellViewModel Shell, IServiceProvider Services)> OpenWorkspaces(IServiceProvider provider = null)
     {
