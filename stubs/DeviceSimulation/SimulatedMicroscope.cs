@@ -28,7 +28,7 @@ namespace DeviceSimulation
     public class SimulatedMicroscope : IDisposable
     {
         public const double ExposureMinimum = 0.03;
-        public const double ExposureMaximum = 5;
+        public const double ExposureMaximum = 1000;
         public const int FrameWidth = 320;
         public const int FrameHeight = 240;
 

@@ -65,7 +65,7 @@ namespace CalreLor.LuxService.Tests
             client.Next("COLOR_CHANNEL_CHANGE", "F1", p => (string)p["colorChannel"] == "GREEN");
             Assert.Equal(16, (int)client.Next("CAMERA_SETTINGS_CHANGE", "F1")["gainMaximum"]);
 
-            await client.Send("CAMERA_SETTINGS", new { serialNumber = "F1", exposure = 50.0, gain = 2, gamma = 1.5, brightness = 10, focusOffset = 0.0 });
+            await client.Send("CAMERA_SETTINGS", new { serialNumber = "F1", exposure = 5000.0, gain = 2, gamma = 1.5, brightness = 10, focusOffset = 0.0 });
             await client.Send("CAMERA_SETTINGS", new { serialNumber = "F1", exposure = 2.5, gain = 4, gamma = 1.5, brightness = 10, focusOffset = 0.0 });
             var settings = client.Next("CAMERA_SETTINGS_CHANGE", "F1");
             Assert.Equal(2.5, (double)settings["exposure"]);
