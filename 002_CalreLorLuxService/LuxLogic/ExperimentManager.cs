@@ -47,7 +47,8 @@ namespace CalreLor.LuxLogic.Experiments
         {
             if (channel != null)
             {
-                _device.SetNewSettings(channel);
+                var current = _device.CurrentCameraSetting.Take(1).Wait();
+                _device.SetNewSettings(channel.With(mode: current.Mode, imageSize: current.ImageSize));
             }
             return _device.ImageStream.Where(image => image != null).Take(1).Timeout(FrameTimeout).Wait();
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
@@ -120,7 +121,7 @@ namespace CalreLor.LuxLogic.Experiments
                 _run = run;
                 _state.OnNext(state);
                 _logger.Info($"Experiment '{state.Name}' started, {(online ? "online" : "offline")}");
-                run.Add(Observable.Interval(settings.SnapshotInterval).Subscribe(_ => TakeSnapshots(settings, state, run)));
+                run.Add(Observable.Interval(settings.SnapshotInterval, NewThreadScheduler.Default).Subscribe(_ => TakeSnapshots(settings, state, run)));
                 if (settings.AutoStopTime > TimeSpan.Zero)
                 {
                     run.Add(Observable.Timer(settings.AutoStopTime).Subscribe(_ => Stop()));
