@@ -167,7 +167,14 @@ namespace CalreLor.LuxLogic.Experiments
 
                 try
                 {
-                    _snapshotManager.SaveExperimentSnapshot(TakeSnapshot(channel), state, settings.ExperimentSecret, GetChannelName(channel));
+                    var image = TakeSnapshot(channel);
+                    lock (_lock)
+                    {
+                        if (!run.IsDisposed)
+                        {
+                            _snapshotManager.SaveExperimentSnapshot(image, state, settings.ExperimentSecret, GetChannelName(channel));
+                        }
+                    }
                 }
                 catch (Exception ex)
                 {
