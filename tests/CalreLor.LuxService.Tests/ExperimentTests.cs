@@ -11,7 +11,7 @@ namespace CalreLor.LuxService.Tests
     {
         public class Service : LuxServiceProcess
         {
-            public Service() : base("F1:fluo,P1,F2:fluo,F3:fluo,P2", new Dictionary<string, string>
+            public Service() : base("F1:fluo,P1,F2:fluo,F3:fluo,P2,F4:fluo", new Dictionary<string, string>
             {
                 ["CALRELOR_DATA_FOLDER"] = Path.Combine(Path.GetTempPath(), "luxservice-data-" + Guid.NewGuid()),
                 ["CALRELOR_CLOUD_FOLDER"] = Path.Combine(Path.GetTempPath(), "luxservice-cloud-" + Guid.NewGuid())
@@ -88,6 +88,18 @@ namespace CalreLor.LuxService.Tests
             await client.Send("CAMERA_SETTINGS", new { serialNumber = "F3", exposure = 2.5, gain = 4, gamma = 1.5, brightness = 10, focusOffset = 0.0 });
             Assert.DoesNotContain(client.During(1.5), m => (string)m["payload"]["serialNumber"] == "F3" && ((string)m["type"]).StartsWith("C"));
             await client.Send("EXPERIMENT", new { serialNumber = "F3", action = "STOP" });
+        }
+
+        [Fact]
+        public async Task Snapshots_KeepAZoomSetWhileTheExperimentRuns()
+        {
+            using var client = await _service.Connect();
+            await client.Send("EXPERIMENT", new { serialNumber = "F4", action = "START", snapshotInterval = 1, name = "Zoom", channels = new { green = true, red = true } });
+            client.Next("EXPERIMENT_CHANGE", "F4", p => (bool)p["isActive"]);
+            await client.Send("ZOOM", new { serialNumber = "F4", action = "IN" });
+            client.Next("ZOOM_CHANGE", "F4", p => (bool)p["isZoomed"]);
+            Assert.DoesNotContain(client.During(2.5), m => (string)m["type"] == "ZOOM_CHANGE" && (string)m["payload"]["serialNumber"] == "F4");
+            await client.Send("EXPERIMENT", new { serialNumber = "F4", action = "STOP" });
         }
     }
 
