@@ -138,9 +138,6 @@ namespace CalreLor.LuxService.Messages.Server.Helper
                 IsConnected = isConnected
             };
 
-        /// <summary>
-        /// The isActive argument goes into IsSleeping.
-        /// </summary>
         public static OverheatStatusChangeMessage BuildOverheatStatusChangeMessage(Device.Device.DeviceRef deviceRef, bool hasOverheated)
             => new OverheatStatusChangeMessage
             {
@@ -155,6 +152,9 @@ namespace CalreLor.LuxService.Messages.Server.Helper
                 IsPluggedIn = isPluggedIn
             };
 
+        /// <summary>
+        /// The isActive argument goes into IsSleeping.
+        /// </summary>
         public static SleepChangeMessage BuildSleepChangeMessage(Device.Device.DeviceRef deviceRef, bool isActive)
             => new SleepChangeMessage
             {
