@@ -43,15 +43,16 @@ namespace CalreLor.LuxLogic.Experiments
 
         public void StartOffline(ExperimentSettings settings) => Start(settings, false);
 
-        protected override CameraImage TakeSnapshot(CameraSettings channel)
+        protected override CameraSettings CurrentChannel => _device.CurrentCameraSetting.Take(1).Wait();
+
+        protected override void ApplyChannel(CameraSettings channel)
         {
-            if (channel != null)
-            {
-                var current = _device.CurrentCameraSetting.Take(1).Wait();
-                _device.SetNewSettings(channel.With(mode: current.Mode, imageSize: current.ImageSize));
-            }
-            return _device.ImageStream.Where(image => image != null).Take(1).Timeout(FrameTimeout).Wait();
+            var current = CurrentChannel;
+            _device.SetNewSettings(channel.With(mode: current.Mode, imageSize: current.ImageSize));
         }
+
+        protected override CameraImage TakeSnapshot() =>
+            _device.ImageStream.Where(image => image != null).Take(1).Timeout(FrameTimeout).Wait();
 
         protected override string GetChannelName(CameraSettings channel) => channel?.ColorChannel.ToString() ?? base.GetChannelName(channel);
     }

@@ -64,8 +64,9 @@ namespace CalreLor.LuxLogic.Experiments
     /// with its camera setting type as TChannel, passes an ISnapshotManager (SnapshotManager) and its logger
     /// to this constructor, implements IExperimentManager with StartOnline / StartOffline calling
     /// <see cref="Start"/> (ExperimentSettings deriving from ExperimentSettingsBase&lt;TChannel&gt;), and
-    /// overrides SerialNumber and TakeSnapshot (apply the channel to the device, take a frame; a default
-    /// channel, for an experiment without channels, means the device's current setting).
+    /// overrides SerialNumber, CurrentChannel, ApplyChannel and TakeSnapshot. An experiment without channels
+    /// takes its snapshots with the device's current setting; one with channels applies each in turn and
+    /// then gives the device back the setting it had before the round.
     /// ExperimentState, SnapshotSaved, QueueLength and Stop are public here already.
     /// </summary>
     public abstract class ExperimentManagerBase<TChannel> : IDisposable
@@ -91,8 +92,14 @@ namespace CalreLor.LuxLogic.Experiments
         /// <summary>The serial number of the device the experiment runs on.</summary>
         protected abstract string SerialNumber { get; }
 
-        /// <summary>Applies the channel's setting to the device and takes a frame.</summary>
-        protected abstract CameraImage TakeSnapshot(TChannel channel);
+        /// <summary>The device's current setting.</summary>
+        protected abstract TChannel CurrentChannel { get; }
+
+        /// <summary>Sends the channel's setting to the device.</summary>
+        protected abstract void ApplyChannel(TChannel channel);
+
+        /// <summary>Takes the device's next frame.</summary>
+        protected abstract CameraImage TakeSnapshot();
 
         /// <summary>The channel's part of the snapshot file names.</summary>
         protected virtual string GetChannelName(TChannel channel) => channel?.ToString() ?? "Current";
@@ -158,16 +165,27 @@ namespace CalreLor.LuxLogic.Experiments
         private void TakeSnapshots(ExperimentSettingsBase<TChannel> settings, ExperimentState state, ICancelable run)
         {
             var channels = settings.Channels.Count > 0 ? settings.Channels : new[] { default(TChannel) };
+            var live = default(TChannel);
             foreach (var channel in channels)
             {
                 if (run.IsDisposed)
                 {
-                    return;
+                    break;
                 }
 
                 try
                 {
-                    var image = TakeSnapshot(channel);
+                    if (channel != null)
+                    {
+                        if (live == null)
+                        {
+                            live = CurrentChannel;
+                        }
+
+                        ApplyChannel(channel);
+                    }
+
+                    var image = TakeSnapshot();
                     lock (_lock)
                     {
                         if (!run.IsDisposed)
@@ -180,6 +198,18 @@ namespace CalreLor.LuxLogic.Experiments
                 {
                     _logger.Error(ex, "Experiment snapshot failed");
                 }
+            }
+
+            try
+            {
+                if (live != null)
+                {
+                    ApplyChannel(live);
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Experiment could not restore the device's setting");
             }
         }
 

@@ -66,6 +66,7 @@ public class ExperimentManagerTests : IDisposable
         var green = FluoChannelModelFactory.CreateGreen(0.1, 5, CameraMode.FullFrame, size, 0, 100, 50);
         var red = FluoChannelModelFactory.CreateRed(0.1, 5, CameraMode.FullFrame, size, 0, 100, 50);
 
+        var live = _device.CurrentCameraSetting.Take(1).Wait().LedChannel;
         Assert.True(_manager.StartOffline(Settings(TimeSpan.FromSeconds(3), green, red)));
         var running = _manager.ExperimentState.Take(1).Wait();
         Assert.True(running.IsActive);
@@ -77,6 +78,9 @@ public class ExperimentManagerTests : IDisposable
         Assert.Equal("Growth", stopped.Name);
         Assert.Contains(SavedFiles(), f => f.EndsWith("_Green.jpg"));
         Assert.Contains(SavedFiles(), f => f.EndsWith("_Red.jpg"));
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (_device.CurrentCameraSetting.Take(1).Wait().LedChannel != live && DateTime.UtcNow < deadline) System.Threading.Thread.Sleep(50);
+        Assert.Equal(live, _device.CurrentCameraSetting.Take(1).Wait().LedChannel);
     }
 
     [Fact]

@@ -30,16 +30,15 @@ namespace CalreLor.LuxLogic.Experiments
 
         protected override string SerialNumber => _device.DeviceMetadata.DeviceRef.Serial;
 
-        protected override CameraImage TakeSnapshot(CameraSettings channel)
-        {
-            if (channel != null)
-            {
-                var current = _device.CurrentCameraSetting.Take(1).Wait();
-                _device.SetNewSettings(channel.With(mode: current.Mode, imageSize: current.ImageSize));
-            }
+        protected override CameraSettings CurrentChannel => _device.CurrentCameraSetting.Take(1).Wait();
 
-            return _device.GetSnapshot(SnapType.Experiment).Result;
+        protected override void ApplyChannel(CameraSettings channel)
+        {
+            var current = CurrentChannel;
+            _device.SetNewSettings(channel.With(mode: current.Mode, imageSize: current.ImageSize));
         }
+
+        protected override CameraImage TakeSnapshot() => _device.GetSnapshot(SnapType.Experiment).Result;
 
         protected override string GetChannelName(CameraSettings channel) =>
             channel == null ? base.GetChannelName(channel) : JsonFactory.ChannelName(channel.LedChannel);
