@@ -75,6 +75,7 @@ namespace CalreLor.LuxLogic.Experiments
         private readonly ILogger _logger;
         private readonly BehaviorSubject<ExperimentState> _state = new BehaviorSubject<ExperimentState>(Experiments.ExperimentState.InActive);
         private readonly object _lock = new object();
+        private readonly object _roundLock = new object();
         private IDisposable _run;
 
         protected ExperimentManagerBase(ISnapshotManager snapshotManager, ILogger logger)
@@ -128,7 +129,13 @@ namespace CalreLor.LuxLogic.Experiments
                 _run = run;
                 _state.OnNext(state);
                 _logger.Info($"Experiment '{state.Name}' started, {(online ? "online" : "offline")}");
-                run.Add(Observable.Interval(settings.SnapshotInterval, NewThreadScheduler.Default).Subscribe(_ => TakeSnapshots(settings, state, run)));
+                run.Add(Observable.Interval(settings.SnapshotInterval, NewThreadScheduler.Default).Subscribe(_ =>
+                {
+                    lock (_roundLock)
+                    {
+                        TakeSnapshots(settings, state, run);
+                    }
+                }));
                 if (settings.AutoStopTime > TimeSpan.Zero)
                 {
                     run.Add(Observable.Timer(settings.AutoStopTime).Subscribe(_ => Stop()));
@@ -148,7 +155,7 @@ namespace CalreLor.LuxLogic.Experiments
                     return;
                 }
 
-                _run.Dispose();
+                EndRun();
                 _state.OnNext(new ExperimentState
                 {
                     IsOnline = state.IsOnline,
@@ -186,12 +193,9 @@ namespace CalreLor.LuxLogic.Experiments
                     }
 
                     var image = TakeSnapshot();
-                    lock (_lock)
+                    if (!run.IsDisposed)
                     {
-                        if (!run.IsDisposed)
-                        {
-                            _snapshotManager.SaveExperimentSnapshot(image, state, settings.ExperimentSecret, GetChannelName(channel));
-                        }
+                        _snapshotManager.SaveExperimentSnapshot(image, state, settings.ExperimentSecret, GetChannelName(channel));
                     }
                 }
                 catch (Exception ex)
@@ -213,11 +217,20 @@ namespace CalreLor.LuxLogic.Experiments
             }
         }
 
+        /// <summary>Ends the run and waits for its round in progress, so that nothing of it follows the stop.</summary>
+        private void EndRun()
+        {
+            _run?.Dispose();
+            lock (_roundLock)
+            {
+            }
+        }
+
         public virtual void Dispose()
         {
             lock (_lock)
             {
-                _run?.Dispose();
+                EndRun();
             }
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using CalreLor.Camera.Settings;
 using CalreLor.Device;
 using CalreLor.Device.Core.Models;
@@ -67,19 +68,22 @@ public class ExperimentManagerTests : IDisposable
         var red = FluoChannelModelFactory.CreateRed(0.1, 5, CameraMode.FullFrame, size, 0, 100, 50);
 
         var live = _device.CurrentCameraSetting.Take(1).Wait().LedChannel;
-        Assert.True(_manager.StartOffline(Settings(TimeSpan.FromSeconds(3), green, red)));
+        // A round of both channels, with no auto-stop to cut it short.
+        var redSaved = _manager.SnapshotSaved.FirstAsync(p => p.EndsWith("_Red.jpg")).ToTask();
+        Assert.True(_manager.StartOffline(Settings(TimeSpan.Zero, green, red)));
         var running = _manager.ExperimentState.Take(1).Wait();
         Assert.True(running.IsActive);
         Assert.False(running.IsOnline);
         Assert.Equal("EXP-1", running.SerialNumber);
         Assert.False(_manager.StartOnline(Settings(TimeSpan.Zero)));
-
-        var stopped = _manager.ExperimentState.Where(s => !s.IsActive).Timeout(TimeSpan.FromSeconds(10)).Take(1).Wait();
-        Assert.Equal("Growth", stopped.Name);
+        Assert.True(redSaved.Wait(TimeSpan.FromSeconds(30)));
         Assert.Contains(SavedFiles(), f => f.EndsWith("_Green.jpg"));
-        Assert.Contains(SavedFiles(), f => f.EndsWith("_Red.jpg"));
-        var deadline = DateTime.UtcNow.AddSeconds(5);
-        while (_device.CurrentCameraSetting.Take(1).Wait().LedChannel != live && DateTime.UtcNow < deadline) System.Threading.Thread.Sleep(50);
+        _manager.Stop();
+
+        Assert.True(_manager.StartOffline(Settings(TimeSpan.FromSeconds(1), green, red)));
+        var stopped = _manager.ExperimentState.Where(s => !s.IsActive).FirstAsync().ToTask();
+        Assert.True(stopped.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Equal("Growth", stopped.Result.Name);
         Assert.Equal(live, _device.CurrentCameraSetting.Take(1).Wait().LedChannel);
     }
 
@@ -87,9 +91,9 @@ public class ExperimentManagerTests : IDisposable
     public void AnExperimentWithoutChannelsUsesTheCurrentSettingAndStopEndsIt()
     {
         _device.ZoomIn();
+        var saved = _manager.SnapshotSaved.FirstAsync().ToTask();
         Assert.True(_manager.StartOffline(Settings(TimeSpan.Zero)));
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (SavedFiles().Length == 0 && DateTime.UtcNow < deadline) System.Threading.Thread.Sleep(50);
+        Assert.True(saved.Wait(TimeSpan.FromSeconds(30)));
         _manager.Stop();
 
         Assert.False(_manager.ExperimentState.Take(1).Wait().IsActive);
