@@ -46,7 +46,12 @@ namespace CalreLor.LuxService.Tests
                 await client.Send("LIVE_STREAM", new { serialNumber = "L1", enable = true });
                 client.Next("LIVE_STREAM_CHANGE", "L1", p => (bool)p["isEnabled"]);
             }
-            await Task.Delay(500);
+            // The new client comes after the service has seen the last one leave.
+            for (var waited = 0; !service.Log.Contains("Closing WebSocket connection"); waited++)
+            {
+                Assert.True(waited < 600, "the session did not close:\n" + service.Log);
+                await Task.Delay(50);
+            }
             using var next = await service.Connect();
             Assert.False((bool)next.Next("LIVE_STREAM_CHANGE", "L1")["isEnabled"]);
         }
