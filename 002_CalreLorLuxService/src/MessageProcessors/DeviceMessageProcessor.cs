@@ -327,7 +327,7 @@ namespace CalreLor.LuxService.MessageProcessors
                         if (hasActiveProject)
                         {
                             var projectDetails = _server.GetProjectDetails(expMessage.ExperimentId);
-                            _lastProjectId = activeId;
+                            if (!_experimentState.IsActive) _lastProjectId = activeId;
                             _experimentManager.StartOnline(new ExperimentSettings(
                                 projectDetails.ExperimentId,
                                 projectDetails.Name,
