@@ -11,6 +11,7 @@ namespace CalreLor.LuxService
     using System.IO;
     using System.Net;
     using CalreLor.LuxService.Services;
+    using ServerAccess.Interfaces;
 
     public class HttpServer : IDisposable
     {
@@ -23,6 +24,7 @@ namespace CalreLor.LuxService
 
         private readonly ILogger _logger;
         private readonly Uri _endpointUri;
+        private readonly String _allowedOrigin;
         private readonly MessageProcessingService _messageProcessingService;
         private readonly MessageSerializer _messageSerializer;
         private readonly Object _lock = new Object();
@@ -35,6 +37,7 @@ namespace CalreLor.LuxService
             MessageProcessingService messageProcessingService,
             MessageSerializer messageSerializer,
             IApplicationInformation applicationInformation,
+            IHostConfig hostConfig,
             ILogger logger)
         {
             this._messageProcessingService = messageProcessingService ?? throw new ArgumentNullException(nameof(messageProcessingService));
@@ -59,6 +62,10 @@ namespace CalreLor.LuxService
             }
 
             this._endpointUri = new Uri($"http://{IPAddress.Loopback}:{preferredPort}{EndpointBase}/");
+            // Browsers may use the service only from the pages of the configured server.
+            this._allowedOrigin = Uri.TryCreate(hostConfig?.Url, UriKind.Absolute, out var serverUri)
+                ? serverUri.GetLeftPart(UriPartial.Authority)
+                : null;
             logger.Info($"HTTP Server listening on: {this._endpointUri.AbsoluteUri}");
         }
 
@@ -87,6 +94,14 @@ namespace CalreLor.LuxService
                                 String.Compare(context.Request.Url.LocalPath, EndpointWebSocket,
                                     StringComparison.InvariantCultureIgnoreCase) == 0)
                             {
+                                // A page of another site is refused
+                                if (this.IsOtherSite(context.Request))
+                                {
+                                    context.Response.StatusCode = (int) HttpStatusCode.Forbidden;
+                                    context.Response.Close();
+                                    continue;
+                                }
+
                                 // Accept this connection
                                 Task.Run(async () => await this.ProcessWebSocketRequest(context));
                                 continue;
@@ -163,30 +178,40 @@ namespace CalreLor.LuxService
         private async Task ProcessWebSocketRequest(HttpListenerContext context)
         {
             var webSocketContext = await context.AcceptWebSocketAsync(subProtocol: null);
-            var webSocket = webSocketContext.WebSocket;
+            using var webSocket = webSocketContext.WebSocket;
+            // One send at a time: each send starts when the one before it has ended.
+            var sending = Task.CompletedTask;
 
             var webSocketSession = new WebSocketSession(this._messageSerializer,
                 text =>
                 {
-                    webSocket.SendAsync(
-                        new ArraySegment<Byte>(System.Text.Encoding.UTF8.GetBytes(text)),
-                        WebSocketMessageType.Text,
-                        true,
-                        System.Threading.CancellationToken.None);
+                    lock (webSocket)
+                    {
+                        sending = sending.ContinueWith(_ => webSocket.SendAsync(
+                            new ArraySegment<Byte>(System.Text.Encoding.UTF8.GetBytes(text)),
+                            WebSocketMessageType.Text,
+                            true,
+                            System.Threading.CancellationToken.None)).Unwrap();
+                    }
                 },
                 bin =>
                 {
-                    webSocket.SendAsync(
-                        new ArraySegment<Byte>(bin.ToArray()),
-                        WebSocketMessageType.Binary,
-                        true,
-                        System.Threading.CancellationToken.None);
+                    lock (webSocket)
+                    {
+                        sending = sending.ContinueWith(_ => webSocket.SendAsync(
+                            new ArraySegment<Byte>(bin.ToArray()),
+                            WebSocketMessageType.Binary,
+                            true,
+                            System.Threading.CancellationToken.None)).Unwrap();
+                    }
                 });
 
             using (webSocketSession)
             {
                 this._logger.Info($"Accepted WebSocket connection. Session ID: {webSocketSession.SessionId}");
                 var rcvBuffer = new ArraySegment<Byte>(new Byte[1024]);
+                // A message longer than the buffer arrives in several parts
+                var message = new MemoryStream();
 
                 try
                 {
@@ -195,6 +220,7 @@ namespace CalreLor.LuxService
                         var rcvResult = await webSocket.ReceiveAsync(
                             rcvBuffer,
                             System.Threading.CancellationToken.None);
+                        message.Write(rcvBuffer.Array, 0, rcvResult.Count);
 
                         if (rcvResult.EndOfMessage)
                         {
@@ -212,15 +238,17 @@ namespace CalreLor.LuxService
 
                                 case WebSocketMessageType.Text:
                                     // Text Message
-                                    webSocketSession.ReceiveText(System.Text.Encoding.UTF8.GetString(rcvBuffer.Array, 0, rcvResult.Count));
+                                    webSocketSession.ReceiveText(System.Text.Encoding.UTF8.GetString(message.GetBuffer(), 0, (Int32) message.Length));
                                     break;
 
                                 case WebSocketMessageType.Binary:
                                     // Binary Message
-                                    var data0 = rcvBuffer.Array.Copy();
+                                    var data0 = message.ToArray();
                                     webSocketSession.ReceiveBinary(new ReadOnlyMemory<Byte>(data0));
                                     break;
                             }
+
+                            message.SetLength(0);
                         }
 
                         // Clear all buffers
@@ -255,7 +283,7 @@ namespace CalreLor.LuxService
             response.AddHeader("Connection","close");
             response.AddHeader("Cache-Control", "no-cache");
             response.AddHeader("Pragma", "no-cache");
-            response.AddHeader("Access-Control-Allow-Origin", "*");
+            this.AllowOrigin(context);
             
             var stream = response.OutputStream;
 
@@ -276,6 +304,8 @@ namespace CalreLor.LuxService
             {
                 this._logger.Info("Unable to provide last live image");
             }
+
+            response.Close();
         }
 
         private async Task ProcessLiveStreamRequest(HttpListenerContext context)
@@ -298,7 +328,7 @@ namespace CalreLor.LuxService
             response.AddHeader("Connection","close");
             response.AddHeader("Cache-Control", "no-cache");
             response.AddHeader("Pragma", "no-cache");
-            response.AddHeader("Access-Control-Allow-Origin", "*");
+            this.AllowOrigin(context);
 
             var stream = response.OutputStream;
 
@@ -340,6 +370,7 @@ namespace CalreLor.LuxService
             }
 
             sub.Dispose();
+            response.Abort();
         }
 
         private void StopInternal()
@@ -349,6 +380,27 @@ namespace CalreLor.LuxService
                 this._httpListener.Stop();
                 this._isActive = false;
                 this._httpListener.Close();
+            }
+        }
+
+        /// <summary>
+        /// True for a browser page of another site than the configured server; clients that are no
+        /// browser send no origin.
+        /// </summary>
+        private Boolean IsOtherSite(HttpListenerRequest request)
+        {
+            var origin = request.Headers["Origin"];
+            return origin != null && !String.Equals(origin, this._allowedOrigin, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Lets the pages of the configured server read the response; other sites get no CORS header.
+        /// </summary>
+        private void AllowOrigin(HttpListenerContext context)
+        {
+            if (context.Request.Headers["Origin"] != null && !this.IsOtherSite(context.Request))
+            {
+                context.Response.AddHeader("Access-Control-Allow-Origin", context.Request.Headers["Origin"]);
             }
         }
 

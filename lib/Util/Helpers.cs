@@ -38,14 +38,4 @@ namespace Util
             return 0;
         }
     }
-
-    public static class ArrayExtensions
-    {
-        public static T[] Copy<T>(this T[] source)
-        {
-            var copy = new T[source.Length];
-            Array.Copy(source, copy, source.Length);
-            return copy;
-        }
-    }
 }

@@ -18,6 +18,8 @@ namespace CalreLor.LuxService.Tests
             using var service = new LuxServiceProcess("L1");
             using (var client = await service.Connect())
             {
+                // Before any frame the answer still ends.
+                Assert.Equal(HttpStatusCode.OK, (await service.Http.GetAsync(service.Url("/lastlive?serialNumber=L1"))).StatusCode);
                 await client.Send("LIVE_STREAM", new { serialNumber = "L1", enable = true });
                 client.Next("LIVE_STREAM_CHANGE", "L1", p => (bool)p["isEnabled"]);
 

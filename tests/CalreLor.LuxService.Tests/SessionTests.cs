@@ -53,7 +53,9 @@ namespace CalreLor.LuxService.Tests
             await client.SendText("not json");
             Assert.Equal("Received invalid Client Message", (string)client.Next("ERROR")["message"]);
             await client.Socket.SendAsync(new byte[] { 1, 2 }, System.Net.WebSockets.WebSocketMessageType.Binary, true, default);
-            Assert.StartsWith("Received binary Client message", (string)client.Next("ERROR")["message"]);
+            var binary = client.Next("ERROR");
+            Assert.StartsWith("Received binary Client message", (string)binary["message"]);
+            Assert.Equal("byte[2]", (string)binary["details"]);
             await client.Send("FOCUS", new { serialNumber = "UNKNOWN", value = 0.3 });
             Assert.Equal("Error processing Client Message FOCUS", (string)client.Next("ERROR")["message"]);
         }
@@ -64,6 +66,31 @@ namespace CalreLor.LuxService.Tests
             using var client = await _service.Connect();
             await client.Send("FOCUS", new { serialNumber = "P1", value = 0.25 });
             client.Next("FOCUS_CHANGE", "P1", p => (double)p["value"] == 0.25);
+            // Longer than the service's receive buffer
+            await client.SendText("{\"type\": \"FOCUS\"," + new string(' ', 3000) + "\"payload\": {\"serialNumber\": \"P1\", \"value\": 0.5}}");
+            client.Next("FOCUS_CHANGE", "P1", p => (double)p["value"] == 0.5);
+        }
+
+        [Fact]
+        public async Task PagesOfOtherSites_CanNeitherConnectNorReadImages()
+        {
+            var other = new System.Net.WebSockets.ClientWebSocket();
+            other.Options.SetRequestHeader("Origin", "http://other.example");
+            (await _service.Connect()).Dispose();
+            await Assert.ThrowsAsync<System.Net.WebSockets.WebSocketException>(() =>
+                other.ConnectAsync(new System.Uri($"ws://127.0.0.1:{_service.Port}/luxservice"), default));
+            using var server = new System.Net.WebSockets.ClientWebSocket();
+            server.Options.SetRequestHeader("Origin", "https://lux.calrelor.invalid");
+            await server.ConnectAsync(new System.Uri($"ws://127.0.0.1:{_service.Port}/luxservice"), default);
+
+            foreach (var origin in new[] { "http://other.example", "https://lux.calrelor.invalid" })
+            {
+                var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, _service.Url("/lastlive?serialNumber=P1"));
+                request.Headers.Add("Origin", origin);
+                var response = await _service.Http.SendAsync(request);
+                Assert.Equal(origin == "http://other.example" ? null : origin,
+                    response.Headers.TryGetValues("Access-Control-Allow-Origin", out var allowed) ? allowed.Single() : null);
+            }
         }
 
         [Fact]
