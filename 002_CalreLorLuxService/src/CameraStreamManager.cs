@@ -129,9 +129,9 @@ namespace CalreLor.LuxService
                 {
                     if (disposing)
                     {
+                        _cameraStreamSubscription?.Dispose();
                         (_cameraImageSubject as IDisposable)?.Dispose();
                         (_streamActiveSubject as IDisposable)?.Dispose();
-                        _cameraStreamSubscription?.Dispose();
                     }
 
                     _isDisposed = true;

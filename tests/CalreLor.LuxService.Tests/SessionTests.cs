@@ -117,6 +117,31 @@ namespace CalreLor.LuxService.Tests
         }
     }
 
+    public class ForgetWhileStreamingTests
+    {
+        [Fact]
+        public async Task ForgetDevice_WhileItsFramesAreEncoded_LeavesTheServiceRunning()
+        {
+            var serials = new[] { "A1", "A2", "A3", "A4", "A5", "A6" };
+            using var service = new LuxServiceProcess(string.Join(",", serials));
+            using (var client = await service.Connect())
+            {
+                foreach (var serial in serials)
+                {
+                    await client.Send("LIVE_STREAM", new { serialNumber = serial, enable = true });
+                    client.Next("LIVE_STREAM_CHANGE", serial, p => (bool)p["isEnabled"]);
+                }
+                foreach (var serial in serials)
+                {
+                    await client.Send("FORGET_DEVICE", new { serialNumber = serial });
+                }
+                await Task.Delay(2000);
+            }
+            using var next = await service.Connect();
+            next.Next("CONNECTED");
+        }
+    }
+
     public class StopTests
     {
         [Fact]

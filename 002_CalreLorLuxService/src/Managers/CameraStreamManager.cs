@@ -97,12 +97,21 @@ namespace CalreLor.LuxService.Managers
                                 return;
                             }
 
-                            _cameraImageSubject.OnNext(jpegImage);
-
-                            if (isFirst)
+                            // A frame whose encoding ends after Dispose is dropped.
+                            lock (_objLock)
                             {
-                                isFirst = false;
-                                _streamActiveSubject.OnNext(true);
+                                if (_isDisposed)
+                                {
+                                    return;
+                                }
+
+                                _cameraImageSubject.OnNext(jpegImage);
+
+                                if (isFirst)
+                                {
+                                    isFirst = false;
+                                    _streamActiveSubject.OnNext(true);
+                                }
                             }
                         });
             }
