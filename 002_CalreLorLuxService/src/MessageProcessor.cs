@@ -202,6 +202,8 @@ namespace CalreLor.LuxService
             {
                 if (disposing)
                 {
+                    // A running processor is stopped first, so its thread ends before the subject is disposed.
+                    Stop();
                     // Subscriptions go first because their handlers publish into the subject
                     // disposed next.
                     _subscriptions.Dispose();

@@ -77,7 +77,11 @@ namespace CalreLor.LuxService.Services
         public DeviceMessageProcessor GetDeviceProcessor(string serialNumber)
         {
             _logger.Info($"Trying to DeviceMessageProcessor for serial number: {serialNumber}.");
-            var messageProcessor = _deviceProcessors.FirstOrDefault(d => d.DeviceRef.Serial == serialNumber);
+            DeviceMessageProcessor messageProcessor;
+            lock (_deviceProcessors)
+            {
+                messageProcessor = _deviceProcessors.FirstOrDefault(d => d.DeviceRef.Serial == serialNumber);
+            }
 
             _logger.Info(messageProcessor != null ? "FoundDeviceMessageProcessor" : "Could not find");
 
@@ -92,7 +96,9 @@ namespace CalreLor.LuxService.Services
             lock (_objLock)
             {
                 // A scope is created only the first time a DeviceRef is seen. Repeat notifications
-                // for a known device are ignored, and DeviceRef.None is filtered out.
+                // for a known device are ignored, and DeviceRef.None is filtered out. A second Start
+                // replaces the subscription of the first.
+                _deviceStateChangeSubscription?.Dispose();
                 _deviceStateChangeSubscription = _deviceManager.DeviceAttached
                     .Where(deviceRef => deviceRef != DeviceRef.None)
                     .Subscribe(deviceRef =>
@@ -117,8 +123,12 @@ namespace CalreLor.LuxService.Services
                             deviceProcessor.DeviceRef = deviceRef;
                             deviceProcessor.Initialize();
 
-                            _deviceScopes.Add(deviceRef, deviceScope);
-                            _deviceProcessors.Add(deviceProcessor);
+                            // The worker thread reads both collections under this lock.
+                            lock (_deviceProcessors)
+                            {
+                                _deviceScopes.Add(deviceRef, deviceScope);
+                                _deviceProcessors.Add(deviceProcessor);
+                            }
                         }
                     });
 
@@ -162,6 +172,8 @@ namespace CalreLor.LuxService.Services
                     // for that, so processors are not torn down while a message is being handled.
                     _isActive = false;
                     _clientMessageProcessorThread?.Join();
+                    // No device gets a new scope after the stop; Start subscribes again.
+                    _deviceStateChangeSubscription?.Dispose();
                     UnsubscribeObservables();
                     // Messages still queued are dropped, not processed on the next Start.
                     ConcurrentQueueService.EmptyMessageQueue();
@@ -192,6 +204,12 @@ namespace CalreLor.LuxService.Services
             {
                 if (disposing)
                 {
+                    // A running service is stopped first, so its worker thread has ended.
+                    if (_isActive)
+                    {
+                        Stop();
+                    }
+
                     // The subscription is disposed first, so no new scope is added while the
                     // existing ones are being torn down.
                     _deviceStateChangeSubscription?.Dispose();
@@ -217,57 +235,61 @@ namespace CalreLor.LuxService.Services
                 {
                     try
                     {
-                        switch (clientMessage)
+                        // Device attaches change the collections on another thread.
+                        lock (_deviceProcessors)
                         {
-                            // The general processor sees the session first. When a session starts,
-                            // every known device processor greets the new client.
-                            case SessionMessage sessionMessage:
-                                _generalMessageProcessor?.ProcessMessage(clientMessage);
-                                if (sessionMessage.Started)
-                                {
-                                    foreach (var deviceProcessor in _deviceProcessors)
+                            switch (clientMessage)
+                            {
+                                // The general processor sees the session first. When a session starts,
+                                // every known device processor greets the new client.
+                                case SessionMessage sessionMessage:
+                                    _generalMessageProcessor?.ProcessMessage(clientMessage);
+                                    if (sessionMessage.Started)
                                     {
-                                        deviceProcessor.GreetNewClient();
+                                        foreach (var deviceProcessor in _deviceProcessors)
+                                        {
+                                            deviceProcessor.GreetNewClient();
+                                        }
                                     }
-                                }
 
-                                break;
-                            case DeviceClientMessage deviceClientMessage:
-                                switch (deviceClientMessage)
-                                {
-                                    case ForgetDeviceMessage forgetDeviceMessage:
-                                        // Both collections are updated before disposal so that no
-                                        // later lookup finds a disposed processor.
-                                        var toRemove =
-                                            _deviceScopes.FirstOrDefault(s =>
-                                                s.Key.Serial == forgetDeviceMessage.SerialNumber);
-                                        var toRemoveProcessor =
-                                            _deviceProcessors.FirstOrDefault(s =>
-                                                s.DeviceRef.Serial == forgetDeviceMessage.SerialNumber);
+                                    break;
+                                case DeviceClientMessage deviceClientMessage:
+                                    switch (deviceClientMessage)
+                                    {
+                                        case ForgetDeviceMessage forgetDeviceMessage:
+                                            // Both collections are updated before disposal so that no
+                                            // later lookup finds a disposed processor.
+                                            var toRemove =
+                                                _deviceScopes.FirstOrDefault(s =>
+                                                    s.Key.Serial == forgetDeviceMessage.SerialNumber);
+                                            var toRemoveProcessor =
+                                                _deviceProcessors.FirstOrDefault(s =>
+                                                    s.DeviceRef.Serial == forgetDeviceMessage.SerialNumber);
 
-                                        _deviceScopes.Remove(toRemove.Key);
-                                        _deviceProcessors.Remove(toRemoveProcessor);
-                                        // The processor was resolved from this scope, so it is
-                                        // disposed before the scope that created it.
-                                        toRemoveProcessor.Dispose();
-                                        toRemove.Value.Dispose();
+                                            _deviceScopes.Remove(toRemove.Key);
+                                            _deviceProcessors.Remove(toRemoveProcessor);
+                                            // The processor was resolved from this scope, so it is
+                                            // disposed before the scope that created it.
+                                            toRemoveProcessor.Dispose();
+                                            toRemove.Value.Dispose();
 
-                                        _deviceManager.ForgetDevice(toRemove.Key);
+                                            _deviceManager.ForgetDevice(toRemove.Key);
 
-                                        break;
-                                    default:
-                                        // First throws when no processor has this serial, and the
-                                        // catch below reports that to the client.
-                                        _deviceProcessors
-                                            .First(p => p.DeviceRef.Serial == deviceClientMessage.SerialNumber)
-                                            .ProcessMessage(clientMessage);
-                                        break;
-                                }
+                                            break;
+                                        default:
+                                            // First throws when no processor has this serial, and the
+                                            // catch below reports that to the client.
+                                            _deviceProcessors
+                                                .First(p => p.DeviceRef.Serial == deviceClientMessage.SerialNumber)
+                                                .ProcessMessage(clientMessage);
+                                            break;
+                                    }
 
-                                break;
-                            default:
-                                _generalMessageProcessor?.ProcessMessage(clientMessage);
-                                break;
+                                    break;
+                                default:
+                                    _generalMessageProcessor?.ProcessMessage(clientMessage);
+                                    break;
+                            }
                         }
                     }
                     catch (Exception ex)
