@@ -89,6 +89,7 @@ namespace CalreLor.LuxService
             catch (Exception ex)
             {
                 this._logger.Fatal(ex, "Cannot start the service.");
+                throw;
             }
         }
 

@@ -63,8 +63,8 @@ namespace CalreLor.LuxService
         {
             if (disposing)
             {
-                _sleepStateSubject.Dispose();
                 _sleepIntervalSubscriber.Dispose();
+                _sleepStateSubject.Dispose();
             }
         }
     }

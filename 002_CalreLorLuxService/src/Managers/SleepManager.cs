@@ -64,8 +64,8 @@ namespace CalreLor.LuxService.Managers
         {
             if (disposing)
             {
-                _sleepStateSubject.Dispose();
                 _sleepIntervalSubscriber.Dispose();
+                _sleepStateSubject.Dispose();
             }
         }
     }

@@ -110,8 +110,16 @@ namespace CalreLor.LuxService.Messages
                 return ClientMessage.Empty;
             }
 
-            var message = payload.ToObject(typeObject, Serializer) as ClientMessage;
-            return message ?? ClientMessage.Empty;
+            try
+            {
+                var message = payload.ToObject(typeObject, Serializer) as ClientMessage;
+                return message ?? ClientMessage.Empty;
+            }
+            catch
+            {
+                // A payload that does not fit the message type
+                return ClientMessage.Empty;
+            }
         }
     }
 }

@@ -107,8 +107,7 @@ namespace CalreLor.LuxService.Services
         /// </summary>
         public static void ClientDisconnected()
         {
-            Interlocked.Decrement(ref ConcurrentQueueService._clientCount);
-            if (ConcurrentQueueService._clientCount <= 0)
+            if (Interlocked.Decrement(ref ConcurrentQueueService._clientCount) <= 0)
             {
                 OnNoClientsAvilable?.Invoke();
             }
