@@ -26,8 +26,9 @@ namespace TaskSchedulerController
 
 		private static IEnumerable<string> FindOldVersions()
 		{
-			return Directory.EnumerateFiles(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), MainExecutable, SearchOption.AllDirectories)
-					.Concat(Directory.EnumerateFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), CompanyFolder), MainExecutable, SearchOption.AllDirectories))
+			// Only the subfolders are searched, so the Desktop or company folder itself is never a folder to delete.
+			return Directory.EnumerateDirectories(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)).SelectMany(d => Directory.EnumerateFiles(d, MainExecutable, SearchOption.AllDirectories))
+					.Concat(Directory.EnumerateDirectories(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), CompanyFolder)).SelectMany(d => Directory.EnumerateFiles(d, MainExecutable, SearchOption.AllDirectories)))
 					.Where(f =>
 							!Version.TryParse(FileVersionInfo.GetVersionInfo(f)?.FileVersion, out var version) ||
 							version > MinOldVersion && version < MaxOldVersion)

@@ -127,6 +127,16 @@ public class ProgramTests : IDisposable
 		Assert.True(Directory.Exists(current));
 	}
 
+	[Fact]
+	public void AnExecutableOnTheDesktopItselfLeavesTheDesktop()
+	{
+		var desktop = WriteWelmeRix(Path.Combine(root, "Desktop"), null);
+		File.WriteAllText(Path.Combine(desktop, "notes.txt"), "mine");
+
+		Assert.Equal(0, OldVersionCleaner.RemoveOldVersions());
+		Assert.True(File.Exists(Path.Combine(desktop, "notes.txt")));
+	}
+
 	// A WelmeRix.exe whose FileVersion is the given one, or a file with no version at all.
 	private static string WriteWelmeRix(string folder, string version)
 	{
