@@ -26,15 +26,33 @@ namespace TaskSchedulerController
 
 		private static IEnumerable<string> FindOldVersions()
 		{
-			// Only the subfolders are searched, so the Desktop or company folder itself is never a folder to delete.
-			return Directory.EnumerateDirectories(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)).SelectMany(d => Directory.EnumerateFiles(d, MainExecutable, SearchOption.AllDirectories))
-					.Concat(Directory.EnumerateDirectories(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), CompanyFolder)).SelectMany(d => Directory.EnumerateFiles(d, MainExecutable, SearchOption.AllDirectories)))
+			return FindExecutables(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory))
+					.Concat(FindExecutables(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), CompanyFolder)))
 					.Where(f =>
 							!Version.TryParse(FileVersionInfo.GetVersionInfo(f)?.FileVersion, out var version) ||
 							version > MinOldVersion && version < MaxOldVersion)
 					.Select(f => Path.GetDirectoryName(f))
 					.ToList()
 				;
+		}
+
+		// Only the subfolders are searched, so the Desktop or company folder itself is never a folder to delete.
+		// A folder that is missing or cannot be read ends the search, keeping the executables found before it.
+		private static IEnumerable<string> FindExecutables(string folder)
+		{
+			var files = new List<string>();
+			try
+			{
+				foreach (var file in Directory.EnumerateDirectories(folder).SelectMany(d => Directory.EnumerateFiles(d, MainExecutable, SearchOption.AllDirectories)))
+				{
+					files.Add(file);
+				}
+			}
+			catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+			{
+			}
+
+			return files;
 		}
 
 		private static int RemoveDirectories(IEnumerable<string> directories)

@@ -137,6 +137,16 @@ public class ProgramTests : IDisposable
 		Assert.True(File.Exists(Path.Combine(desktop, "notes.txt")));
 	}
 
+	[Fact]
+	public void AMissingCompanyFolderStillCleansTheDesktop()
+	{
+		var old = WriteWelmeRix(Path.Combine(root, "Desktop", "Old"), "22.1.0.0");
+		Directory.Delete(Path.Combine(root, "work", "CalreLor"));
+
+		Assert.Equal(1, OldVersionCleaner.RemoveOldVersions());
+		Assert.False(Directory.Exists(old));
+	}
+
 	// A WelmeRix.exe whose FileVersion is the given one, or a file with no version at all.
 	private static string WriteWelmeRix(string folder, string version)
 	{
