@@ -64,9 +64,9 @@ namespace WelmeRix.Helpers
             try
             {
                 var process = Process.Start(new ProcessStartInfo(path));
-                // Success is reported only when the started process has already exited; otherwise
+                // Success is reported only when the started process is still running; otherwise
                 // the handle is released and the backup is tried.
-                if (process != null && process.HasExited) return true;
+                if (process != null && !process.HasExited) return true;
                 process?.Close();
                 process?.Dispose();
             }
