@@ -88,9 +88,9 @@ namespace WelmeRix.Helpers
                 var processes = Process.GetProcesses();
                 foreach (var process in processes)
                 {
-                    // Contains is a case-sensitive substring test, so any process whose name
-                    // includes either name is killed.
-                    if (!process.ProcessName.Contains(ProcessName) && !process.ProcessName.Contains(ProcessNameBackup)) continue;
+                    // Only a process named exactly like either keyboard (ignoring case) is killed.
+                    if (!process.ProcessName.Equals(ProcessName, StringComparison.InvariantCultureIgnoreCase) &&
+                        !process.ProcessName.Equals(ProcessNameBackup, StringComparison.InvariantCultureIgnoreCase)) continue;
 
                     process.Kill();
                     process.Dispose();
