@@ -82,7 +82,7 @@ namespace WelmeRix.Helpers
         {
             if (!IsKeyboardOpened) return;
 
-            // One failing Kill ends the loop, so the remaining matches keep running.
+            // A failing Kill is skipped, so the remaining matches are still killed.
             try
             {
                 var processes = Process.GetProcesses();
@@ -92,7 +92,14 @@ namespace WelmeRix.Helpers
                     if (!process.ProcessName.Equals(ProcessName, StringComparison.InvariantCultureIgnoreCase) &&
                         !process.ProcessName.Equals(ProcessNameBackup, StringComparison.InvariantCultureIgnoreCase)) continue;
 
-                    process.Kill();
+                    try
+                    {
+                        process.Kill();
+                    }
+                    catch (Exception)
+                    {
+                        // Do nothing here
+                    }
                     process.Dispose();
                 }
             }
