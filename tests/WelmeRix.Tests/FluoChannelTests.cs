@@ -69,6 +69,21 @@ public class FluoChannelTests
     }
 
     [Fact]
+    public void ForcingTheLedOnResendsTheSelectedChannelWithItsBrightnessKept()
+    {
+        var sent = new List<int>();
+        var configManager = new ExperimentConfigManager();
+        var panel = new FluoConfigViewModel(Channels(), configManager, c => sent.Add(c.Brightness));
+        sent.Clear();
+
+        panel.ForceLedOn.Execute(null);
+
+        Assert.Equal(new[] { 49, 50 }, sent);
+        Assert.Equal(50, panel.Brightness);
+        Assert.Equal(50, configManager.CaptureSettings.Single().Brightness);
+    }
+
+    [Fact]
     public void ConfigManagerRemovesOnlyTheMatchingSettingsAndClears()
     {
         var configManager = new ExperimentConfigManager();

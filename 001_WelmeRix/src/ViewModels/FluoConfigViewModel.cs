@@ -101,8 +101,7 @@ namespace WelmeRix.ViewModels
 
         /// <summary>
         /// Re-sends the selected channel twice: first with brightness lowered by one, then as is.
-        /// Both sends pass the same object, so the second also carries the lowered value and the
-        /// channel keeps brightness reduced by one.
+        /// Both sends pass the same object, so its brightness is raised back before the second.
         /// </summary>
         public ICommand ForceLedOn => new GenericCommand(o => true, o =>
         {
@@ -110,6 +109,7 @@ namespace WelmeRix.ViewModels
             var tempSelectedChannel = SelectedChannel;
             tempSelectedChannel.Brightness -= 1;
             _onConfigurationChanged?.Invoke(tempSelectedChannel);
+            tempSelectedChannel.Brightness += 1;
 
             _onConfigurationChanged?.Invoke(SelectedChannel);
         });
