@@ -271,7 +271,9 @@ namespace WelmeRix.ViewModels
         {
             // Fluo is shown when the firmware reports it or when the ForceFluo feature flag is
             // set. Otherwise all fluo state is cleared so that a later connection to a non-fluo
-            // device hides the panel.
+            // device hides the panel. The metadata is read on each connect, as the device may
+            // have changed.
+            _deviceMetadata = _device.DeviceMetadata;
             if (!_deviceMetadata.FirmwareInfo.HasFluo
                 && !_applicationInformation.HasFlag(CalreLor.LuxLogic.Configuration.StandardFeatureFlags.ForceFluo))
             {
