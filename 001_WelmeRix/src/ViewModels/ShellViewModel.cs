@@ -78,7 +78,8 @@ namespace WelmeRix.ViewModels
                     // The workspace goes in at the index the name handler reports, so the combo
                     // box order matches the handler's list.
                     Devices.Insert(deviceIndex, deviceShellViewModel);
-                    Items.Add(deviceShellViewModel);
+                    // ActivateItem has already put it in Items; a second entry would be conducted twice.
+                    if (!Items.Contains(deviceShellViewModel)) Items.Add(deviceShellViewModel);
                     // Setting the index last selects the new device once it is already in Devices.
                     DeviceIndex = deviceIndex;
                 });
