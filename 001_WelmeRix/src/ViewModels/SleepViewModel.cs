@@ -175,10 +175,11 @@ namespace WelmeRix.ViewModels
             );
 
             // Each time an experiment turns active, a one-shot watch is added that goes to the
-            // recording screen when it stops.
+            // recording screen when it stops; further updates while it stays active add none.
             _subscriptions.Add
             (
                 _experimentManager.ExperimentState
+                    .DistinctUntilChanged(state => state.IsActive)
                     .Where(state => state.IsActive)
                     .Subscribe(a =>
                     {
