@@ -196,8 +196,8 @@ namespace WelmeRix.Browser
             // Reset on every call, so a new load can report PageLoadSuccess again.
             _currentLoadStatus = LoadStatus.Loading;
 
-            // Replaces the field without disposing the previous timer, so an older timer can still
-            // fire.
+            // The previous timer is disposed first, so an older timer can't fire during this load.
+            _frameTimeoutTimer?.Dispose();
             _frameTimeoutTimer = Observable
                 .Timer(TimeSpan.FromSeconds(10))
                 .Subscribe(_ =>
