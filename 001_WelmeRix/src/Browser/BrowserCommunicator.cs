@@ -244,7 +244,7 @@ namespace WelmeRix.Browser
             });
 
             // The result is turned into JSON text, so a string result comes back quoted.
-            return result is null ? string.Empty : JsonConvert.SerializeObject(result.Result);
+            return result is null || !result.Success ? string.Empty : JsonConvert.SerializeObject(result.Result);
         }
 
         protected virtual void Dispose(bool disposing)
