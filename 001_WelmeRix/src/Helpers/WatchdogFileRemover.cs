@@ -51,6 +51,8 @@ namespace WelmeRix.Helpers
             // The folder is created first because the FileSystemWatcher constructor throws for a
             // missing directory.
             if (!Directory.Exists(_path)) Directory.CreateDirectory(_path);
+            // A watcher left from before a Stop is disposed, so it raises no more events.
+            _watcher?.Dispose();
             _watcher = new FileSystemWatcher(_path)
             {
                 EnableRaisingEvents = true
@@ -66,7 +68,7 @@ namespace WelmeRix.Helpers
             if (!_started) return;
             _started = false;
 
-            // Stop only detaches the handler; the watcher stays alive until Dispose.
+            // Stop only detaches the handler; the watcher stays alive until the next Start or Dispose.
             if (_watcher != null) _watcher.Created -= WatcherOnCreated;
         }
 
