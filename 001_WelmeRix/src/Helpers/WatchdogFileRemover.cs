@@ -58,9 +58,11 @@ namespace WelmeRix.Helpers
                 EnableRaisingEvents = true
             };
 
-            RemoveFilesFromDir();
-
+            // The handler is attached before the first cleanup, so a file created in between is
+            // removed too.
             _watcher.Created += WatcherOnCreated;
+
+            RemoveFilesFromDir();
         }
 
         public void Stop()
