@@ -196,8 +196,8 @@ namespace WelmeRix.Browser
             // Reset on every call, so a new load can report PageLoadSuccess again.
             _currentLoadStatus = LoadStatus.Loading;
 
-            // Replaces the field without disposing the previous timer, so an older timer can still
-            // fire.
+            // The previous timer is disposed first, so an older timer can't fire during this load.
+            _frameTimeoutTimer?.Dispose();
             _frameTimeoutTimer = Observable
                 .Timer(TimeSpan.FromSeconds(10))
                 .Subscribe(_ =>
@@ -244,7 +244,7 @@ namespace WelmeRix.Browser
             });
 
             // The result is turned into JSON text, so a string result comes back quoted.
-            return result is null ? string.Empty : JsonConvert.SerializeObject(result.Result);
+            return result is null || !result.Success ? string.Empty : JsonConvert.SerializeObject(result.Result);
         }
 
         protected virtual void Dispose(bool disposing)

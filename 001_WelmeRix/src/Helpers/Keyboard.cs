@@ -64,9 +64,9 @@ namespace WelmeRix.Helpers
             try
             {
                 var process = Process.Start(new ProcessStartInfo(path));
-                // Success is reported only when the started process has already exited; otherwise
+                // Success is reported only when the started process is still running; otherwise
                 // the handle is released and the backup is tried.
-                if (process != null && process.HasExited) return true;
+                if (process != null && !process.HasExited) return true;
                 process?.Close();
                 process?.Dispose();
             }
@@ -82,17 +82,24 @@ namespace WelmeRix.Helpers
         {
             if (!IsKeyboardOpened) return;
 
-            // One failing Kill ends the loop, so the remaining matches keep running.
+            // A failing Kill is skipped, so the remaining matches are still killed.
             try
             {
                 var processes = Process.GetProcesses();
                 foreach (var process in processes)
                 {
-                    // Contains is a case-sensitive substring test, so any process whose name
-                    // includes either name is killed.
-                    if (!process.ProcessName.Contains(ProcessName) && !process.ProcessName.Contains(ProcessNameBackup)) continue;
+                    // Only a process named exactly like either keyboard (ignoring case) is killed.
+                    if (!process.ProcessName.Equals(ProcessName, StringComparison.InvariantCultureIgnoreCase) &&
+                        !process.ProcessName.Equals(ProcessNameBackup, StringComparison.InvariantCultureIgnoreCase)) continue;
 
-                    process.Kill();
+                    try
+                    {
+                        process.Kill();
+                    }
+                    catch (Exception)
+                    {
+                        // Do nothing here
+                    }
                     process.Dispose();
                 }
             }
