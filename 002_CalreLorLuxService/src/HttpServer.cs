@@ -181,30 +181,21 @@ namespace CalreLor.LuxService
             using var webSocket = webSocketContext.WebSocket;
             // One send at a time: each send starts when the one before it has ended.
             var sending = Task.CompletedTask;
+            void Send(Func<Byte[]> data, WebSocketMessageType messageType)
+            {
+                lock (webSocket)
+                {
+                    sending = sending.ContinueWith(_ => webSocket.SendAsync(
+                        new ArraySegment<Byte>(data()),
+                        messageType,
+                        true,
+                        System.Threading.CancellationToken.None)).Unwrap();
+                }
+            }
 
             var webSocketSession = new WebSocketSession(this._messageSerializer,
-                text =>
-                {
-                    lock (webSocket)
-                    {
-                        sending = sending.ContinueWith(_ => webSocket.SendAsync(
-                            new ArraySegment<Byte>(System.Text.Encoding.UTF8.GetBytes(text)),
-                            WebSocketMessageType.Text,
-                            true,
-                            System.Threading.CancellationToken.None)).Unwrap();
-                    }
-                },
-                bin =>
-                {
-                    lock (webSocket)
-                    {
-                        sending = sending.ContinueWith(_ => webSocket.SendAsync(
-                            new ArraySegment<Byte>(bin.ToArray()),
-                            WebSocketMessageType.Binary,
-                            true,
-                            System.Threading.CancellationToken.None)).Unwrap();
-                    }
-                });
+                text => Send(() => System.Text.Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text),
+                bin => Send(() => bin.ToArray(), WebSocketMessageType.Binary));
 
             using (webSocketSession)
             {
