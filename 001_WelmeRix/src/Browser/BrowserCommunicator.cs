@@ -51,6 +51,11 @@ namespace WelmeRix.Browser
         /// thread pool all read and write it.
         /// </summary>
         private volatile LoadStatus _currentLoadStatus;
+        /// <summary>
+        /// Each check-then-set of _currentLoadStatus runs under this lock, so one load reports one
+        /// outcome.
+        /// </summary>
+        private readonly object _loadStatusLock = new object();
         private bool _isDisposed;
 
         public string BrowserAnswer { get; private set; } = string.Empty;
@@ -138,10 +143,13 @@ namespace WelmeRix.Browser
                 
                 // PageLoadSuccess fires only once per load, even if the script step later reports
                 // success again.
-                if (this._currentLoadStatus != LoadStatus.Loaded)
+                lock (_loadStatusLock)
                 {
-                    this._currentLoadStatus = LoadStatus.Loaded;
-                    this._events.OnNext(BrowserEvent.PageLoadSuccess);
+                    if (this._currentLoadStatus != LoadStatus.Loaded)
+                    {
+                        this._currentLoadStatus = LoadStatus.Loaded;
+                        this._events.OnNext(BrowserEvent.PageLoadSuccess);
+                    }
                 }
 
                 _logger.Info("Frame load finished");
@@ -204,14 +212,17 @@ namespace WelmeRix.Browser
                 {
                     // A load that finished in time gives no failure; otherwise PageFail is raised
                     // even if a frame load came earlier.
-                    if (this._currentLoadStatus == LoadStatus.Loaded)
+                    lock (_loadStatusLock)
                     {
-                        return;
-                    }
+                        if (this._currentLoadStatus == LoadStatus.Loaded)
+                        {
+                            return;
+                        }
 
-                    this._currentLoadStatus = LoadStatus.Fail;
-                    _logger.Info("Timer elapsed");
-                    _events.OnNext(BrowserEvent.PageFail);
+                        this._currentLoadStatus = LoadStatus.Fail;
+                        _logger.Info("Timer elapsed");
+                        _events.OnNext(BrowserEvent.PageFail);
+                    }
                 });
         }
 
@@ -333,10 +344,13 @@ namespace WelmeRix.Browser
 
         private void DispatcherOpOnCompleted()
         {
-            if (this._currentLoadStatus != LoadStatus.Loaded)
+            lock (_loadStatusLock)
             {
-                this._currentLoadStatus = LoadStatus.Loaded;
-                this._events.OnNext(BrowserEvent.PageLoadSuccess);
+                if (this._currentLoadStatus != LoadStatus.Loaded)
+                {
+                    this._currentLoadStatus = LoadStatus.Loaded;
+                    this._events.OnNext(BrowserEvent.PageLoadSuccess);
+                }
             }
             // NewBrowserReturn fires after every successful script answer, not only the first one.
             this._events.OnNext(BrowserEvent.NewBrowserReturn);

@@ -110,13 +110,21 @@ namespace WelmeRix.Helpers
             {
                 _logger.Debug("Wait for file to be deleted on dispatcher thread");
                 // Each delete runs synchronously on the UI thread at Send priority, blocking the
-                // calling thread per file and requiring Application.Current.
-                Application.Current.Dispatcher.Invoke(
-                    () =>
-                    {
-                        file.Delete();
-                    }, System.Windows.Threading.DispatcherPriority.Send);
-                _logger.Debug($"Deleted file {file.Name} from {_path}");
+                // calling thread per file and requiring Application.Current. A file still held open
+                // by its writer is left for the next cleanup.
+                try
+                {
+                    Application.Current.Dispatcher.Invoke(
+                        () =>
+                        {
+                            file.Delete();
+                        }, System.Windows.Threading.DispatcherPriority.Send);
+                    _logger.Debug($"Deleted file {file.Name} from {_path}");
+                }
+                catch (IOException e)
+                {
+                    _logger.Warn(e, $"Could not delete file {file.Name} from {_path}");
+                }
             }
         }
     }

@@ -133,6 +133,7 @@ namespace WelmeRix.ViewModels
 
             // Detection blocks on the status check, so it runs off the UI thread. Results are
             // marshalled back in DetectInternetConnectionIssue.
+            this.DetectingConnectionIssue = true;
             Task.Run(() => this.DetectInternetConnectionIssue());
 
             base.OnActivate();

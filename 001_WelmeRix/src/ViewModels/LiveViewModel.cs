@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Concurrency;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using CalreLor.Camera.Settings;
@@ -39,6 +40,10 @@ namespace WelmeRix.ViewModels
         private bool _fluoConfigPanelIsVisible;
         private bool _toggleFluoConfigPanelIsVisible;
         private bool _canSaveManualSnapshot;
+        /// <summary>
+        /// The zoom and temperature subscriptions of the latest connect; a new connect replaces them.
+        /// </summary>
+        private readonly SerialDisposable _fluoSubscriptions = new SerialDisposable();
 
         public LiveViewModel(
             ILuxNavigationService navigationService,
@@ -85,6 +90,7 @@ namespace WelmeRix.ViewModels
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
             _logger.Debug($"Creating {nameof(LiveViewModel)}");
             _canSaveManualSnapshot = true;
+            Subscriptions.Add(_fluoSubscriptions);
             // SetupFluoUI runs on the thread that delivers device state and is not marshalled to
             // the UI scheduler. Only its inner subscriptions observe on the scheduler captured
             // here.
@@ -281,6 +287,7 @@ namespace WelmeRix.ViewModels
                 ToggleFluoConfigPanelIsVisible = false;
                 FluoConfigPanelIsVisible = false;
                 FluoConfigViewModel = null;
+                _fluoSubscriptions.Disposable = null;
                 return;
             }
 
@@ -299,7 +306,7 @@ namespace WelmeRix.ViewModels
 
             // Changing zoom rebuilds the channel limits. Skip(1) drops the first distinct IsZoomed
             // value, so the limits are only rebuilt on a real change after setup.
-            Subscriptions.Add(
+            _fluoSubscriptions.Disposable = new CompositeDisposable(
                 _device.CurrentCameraSetting
                     .Select(settings => settings.IsZoomed)
                     .DistinctUntilChanged()
@@ -308,11 +315,8 @@ namespace WelmeRix.ViewModels
                     .Subscribe(_ =>
                     {
                         UpdateFluoConfigLimits();
-                    }));
-
-            // This subscription and the one above are added each time the device reports Connected
-            // and fluo is supported, so a reconnect adds another pair.
-            Subscriptions.Add(
+                    }),
+                // Together the two replace the pair of the previous connect.
                 _device.FluoLedTemperatureState
                     .ObserveOn(uiScheduler)
                     .Subscribe(t => FluoConfigViewModel.FluoLedTemperatureState = t));

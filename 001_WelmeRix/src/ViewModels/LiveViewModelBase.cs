@@ -383,11 +383,11 @@ namespace WelmeRix.ViewModels
                 .ObserveOn(disp)
                 .Subscribe(_ => LiveImage = null));
 
-            // Fires once per distinct non-Ready, non-Disconnected state. Stopping the animation is
-            // left to the frame and disconnect handlers below.
+            // Fires on each change into a non-Ready, non-Disconnected state. Stopping the animation
+            // is left to the frame and disconnect handlers below.
             Subscriptions.Add(_device.State
-                .Where(s => s != DeviceState.Ready && s != DeviceState.Disconnected)
                 .DistinctUntilChanged()
+                .Where(s => s != DeviceState.Ready && s != DeviceState.Disconnected)
                 .ObserveOn(disp)
                 .Subscribe(_ => WaitFeedback.StartLoadingAnimation()));
 
