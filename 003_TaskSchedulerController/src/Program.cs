@@ -46,7 +46,6 @@ namespace TaskSchedulerController
 					if (removeState != TaskRemoveState.UpToDate)
 					{
 						EndProcess(mainAppProcessName);
-						// The watchdog process is looked up by the watchdog process name.
 						EndProcess(watchdogProcessName);
 
 						if (pathToExecutable != null)
