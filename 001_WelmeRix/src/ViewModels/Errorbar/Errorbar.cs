@@ -23,24 +23,24 @@ namespace WelmeRix.ViewModels.Errorbar
         /// Each shown message is followed by two spaces, so a non-empty Text always ends in
         /// trailing spaces.
         /// </summary>
-        public string Text => _list.Where(e => e.Show).Aggregate(string.Empty, (current, e) => current + e.Text + "  ");
+        public string Text => _messages.Where(e => e.Show).Aggregate(string.Empty, (current, e) => current + e.Text + "  ");
 
         public bool IsVisible => !string.IsNullOrEmpty(Text);
 
-        private readonly List<ErrorMessageToShow> _list = new List<ErrorMessageToShow>();
+        private readonly List<ErrorMessageToShow> _messages = new List<ErrorMessageToShow>();
 
         /// <summary>
         /// The callback runs only when a flag actually changes, so repeated Show or Hide calls send
         /// nothing.
         /// </summary>
-        public void SetVisibility(ErrorMessage message, bool flag)
+        public void SetVisibility(ErrorMessage message, bool visible)
         {
-            foreach (var item in _list)
+            foreach (var item in _messages)
             {
                 if (item.Message == message)
                 {
-                    if (item.Show == flag) return;
-                    item.Show = flag;
+                    if (item.Show == visible) return;
+                    item.Show = visible;
                     _notifyChange?.Invoke();
                     return;
                 }
@@ -85,7 +85,7 @@ namespace WelmeRix.ViewModels.Errorbar
         {
             foreach (var message in Enum.GetValues(typeof(ErrorMessage)))
             {
-                _list.Add(new ErrorMessageToShow((ErrorMessage)message));
+                _messages.Add(new ErrorMessageToShow((ErrorMessage)message));
             }
         }
     }
