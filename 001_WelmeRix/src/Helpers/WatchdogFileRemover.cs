@@ -103,10 +103,10 @@ namespace WelmeRix.Helpers
 
         private void RemoveFilesFromDir()
         {
-            var di = new DirectoryInfo(_path);
+            var directory = new DirectoryInfo(_path);
 
-            var dirInfo = di.GetFiles();
-            foreach (var file in dirInfo)
+            var files = directory.GetFiles();
+            foreach (var file in files)
             {
                 _logger.Debug("Wait for file to be deleted on dispatcher thread");
                 // Each delete runs synchronously on the UI thread at Send priority, blocking the
