@@ -31,7 +31,7 @@ namespace WelmeRix.Controls
             if (e.Key != Key.Up && e.Key != Key.Down) return;
             if (!(sender is TextBox textBox)) return;
             // Text that does not parse as a double leaves the key alone.
-            if (!double.TryParse(textBox.Text, out var val)) return;
+            if (!double.TryParse(textBox.Text, out var value)) return;
 
             var direction = e.Key == Key.Up ? 1 : -1;
             var multiplier = Keyboard.Modifiers == ModifierKeys.Shift ? 10 : 1;
@@ -43,14 +43,13 @@ namespace WelmeRix.Controls
             else if (textBox == GainBox || textBox == BrightnessBox) incrementValue = 1;
             else if (textBox == FocusOffsetBox) incrementValue = 0.0005;
 
-            textBox.Text = $"{val + incrementValue * multiplier * direction}";
+            textBox.Text = $"{value + incrementValue * multiplier * direction}";
             UpdateSourceOfTextBox(textBox);
         }
 
         private void UpdateSourceOfTextBox(TextBox textBox)
         {
-            var dependencyProperty = TextBox.TextProperty;
-            BindingExpression binding = BindingOperations.GetBindingExpression(textBox, dependencyProperty);
+            BindingExpression binding = BindingOperations.GetBindingExpression(textBox, TextBox.TextProperty);
             binding?.UpdateSource();
         }
     }
