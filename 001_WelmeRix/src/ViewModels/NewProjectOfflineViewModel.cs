@@ -158,7 +158,7 @@ namespace WelmeRix.ViewModels
             }
 
             // Empty GUIDs are used because an offline run has no server-side experiment or secret.
-            var projectDetails = new ExperimentSettings(
+            var projectSettings = new ExperimentSettings(
                 Guid.Empty,
                 FormatProjectName(ProjectName),
                 TimeSpan.FromSeconds(SelectedInterval.Value),
@@ -167,7 +167,7 @@ namespace WelmeRix.ViewModels
                 _experimentConfigManager.CaptureSettings.Select(x => x.ToCameraSettings(_device.DeviceMetadata)),
                 Lux3ExperimentType.None);
 
-            if (_experimentManager.StartOffline(projectDetails))
+            if (_experimentManager.StartOffline(projectSettings))
                 _navigationService.NavigateToViewModel<SleepViewModel>();
             else
                 _navigationService.NavigateToViewModel<LiveViewModel>();
@@ -243,19 +243,19 @@ namespace WelmeRix.ViewModels
             ProjectName = string.Empty;
         }
 
-        private string RemoveUnallowedCharacters(string str)
+        private string RemoveUnallowedCharacters(string name)
         {
             const string pattern = @"[.,!@#$%^&*<>?/\':;|`~]+";
             var regexp = new Regex(pattern);
-            return regexp.Replace(str, string.Empty);
+            return regexp.Replace(name, string.Empty);
         }
 
-        private string FormatProjectName(string str)
+        private string FormatProjectName(string name)
         {
             // Prefixes a timestamp and suffixes " (OFFLINE)", then doubles every underscore,
             // including any the user typed. "run" at 9:05 on 2020-01-02 becomes
             // "2020-01-02__9-05__run (OFFLINE)".
-            return (DateTime.Now.ToString("yyyy-MM-dd_H-mm_", CultureInfo.InvariantCulture) + str + " (OFFLINE)").Replace("_","__");
+            return (DateTime.Now.ToString("yyyy-MM-dd_H-mm_", CultureInfo.InvariantCulture) + name + " (OFFLINE)").Replace("_","__");
         }
     }
 }

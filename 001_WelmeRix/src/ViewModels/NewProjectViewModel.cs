@@ -191,22 +191,22 @@ namespace WelmeRix.ViewModels
                 .CaptureSettings
                 .Select(setting => JsonFactory.GetFluoChannelObject(setting.LedChannel, setting.Exposure, setting.Gain, setting.Gamma, setting.Brightness));
 
-            IEnumerable<JsonFluoChannel> jsonfluo;
+            IEnumerable<JsonFluoChannel> jsonFluoChannels;
             // Without fluorescence support, a single bright-field channel with all settings zero
             // is sent instead of the configured channels.
             if (_experimentConfigManager.IsFluoSupported)
             {
-                jsonfluo = jsonProjectSettings;
+                jsonFluoChannels = jsonProjectSettings;
             }
             else
             {
-                jsonfluo = new JsonFluoChannel[]
+                jsonFluoChannels = new JsonFluoChannel[]
                 {
                     JsonFactory.GetFluoChannelObject(LedChannel.Bf, 0, 0, 0, 0)
                 };
             }
 
-            return _server.GetStartProjectAddress(jsonfluo);
+            return _server.GetStartProjectAddress(jsonFluoChannels);
         }
 
         private async Task<StartExperimentCloudDataModel> GetExperimentDataFromPage()
