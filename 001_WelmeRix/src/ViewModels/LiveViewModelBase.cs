@@ -24,7 +24,7 @@ namespace WelmeRix.ViewModels
         /// Static, so every instance shares the last view width. It starts at 1 so UpdateScaleBar
         /// never divides by zero before a real width arrives.
         /// </summary>
-        private static readonly BehaviorSubject<double> _viewSize = new BehaviorSubject<double>(1d);
+        private static readonly BehaviorSubject<double> _viewWidth = new BehaviorSubject<double>(1d);
 
         private readonly Logging.Interfaces.ILogger _logger;
         private readonly ServerAccess.Interfaces.IHostConfig _hostConfig;
@@ -185,9 +185,9 @@ namespace WelmeRix.ViewModels
         public void SizeChanged(object sender, System.Windows.SizeChangedEventArgs args)
         {
             int width = (int)args.NewSize.Width;
-            if (_viewSize.Value != width && width != 0)
+            if (_viewWidth.Value != width && width != 0)
             {
-                _viewSize.OnNext(width);
+                _viewWidth.OnNext(width);
             }
         }
 
@@ -338,10 +338,10 @@ namespace WelmeRix.ViewModels
         /// Blocks until the device yields a camera setting. Example: image width 2000 px, view 1000
         /// px gives scale 2. With 500 px/mm, the 0.1 mm bar is 500 * 0.1 / 2 = 25 view pixels wide.
         /// </summary>
-        private void UpdateScaleBar(double value)
+        private void UpdateScaleBar(double viewWidth)
         {
             CameraSettings settings = _device.CurrentCameraSetting.Take(1).Wait();
-            double scale = settings.ImageSize.Width / value;
+            double scale = settings.ImageSize.Width / viewWidth;
             ScaleBarWidth = settings.PixelsPerMm * 0.1 / scale;
         }
 
@@ -410,7 +410,7 @@ namespace WelmeRix.ViewModels
             Subscriptions.Add(_device.CurrentCameraSetting
                 .Select(s => s.PixelsPerMm)
                 .ObserveOn(disp)
-                .Subscribe(ppm => UpdateScaleBar(_viewSize.Value)));
+                .Subscribe(ppm => UpdateScaleBar(_viewWidth.Value)));
 
             Subscriptions.Add(_device.FluoLedTemperatureState
                 .Select(s => s.PowerPluggedIn)
@@ -493,9 +493,9 @@ namespace WelmeRix.ViewModels
 
             // Skip(1) drops the value the subject replays on subscribe, so only later size changes
             // redraw the bar.
-            Subscriptions.Add(_viewSize
+            Subscriptions.Add(_viewWidth
                 .Skip(1)
-                .Subscribe(size => UpdateScaleBar(size)));
+                .Subscribe(width => UpdateScaleBar(width)));
         }
 
         /// <summary>
