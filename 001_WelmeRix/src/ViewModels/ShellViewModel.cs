@@ -20,13 +20,13 @@ namespace WelmeRix.ViewModels
     /// </summary>
     internal class ShellViewModel : Conductor<IConductActiveItem>.Collection.AllActive, IDisposable
     {
-        private readonly IDisposable _deviceStateChangeSubscription;
+        private readonly IDisposable _deviceAttachedSubscription;
 
         /// <summary>
         /// Each device's scope is kept so its services can be disposed when the shell is disposed.
         /// </summary>
         private readonly Dictionary<DeviceRef, IServiceScope> _deviceScopes;
-        private readonly MultiDeviceNameHandler _multiDeviceHelper;
+        private readonly MultiDeviceNameHandler _multiDeviceNameHandler;
 
         public ObservableCollection<DeviceShellViewModel> Devices { get; private set; } =
             new ObservableCollection<DeviceShellViewModel>();
@@ -37,24 +37,24 @@ namespace WelmeRix.ViewModels
         {
             _activeItem = null;
             _deviceScopes = new Dictionary<DeviceRef, IServiceScope>();
-            _multiDeviceHelper = new MultiDeviceNameHandler();
+            _multiDeviceNameHandler = new MultiDeviceNameHandler();
 
             // Attach events are moved to the UI dispatcher because the handler edits Devices and
             // Items, which are bound to the UI.
-            _deviceStateChangeSubscription = deviceManager
+            _deviceAttachedSubscription = deviceManager
                 .DeviceAttached
-                .Where(drm => drm.DeviceRef != DeviceRef.None)
+                .Where(deviceMetadata => deviceMetadata.DeviceRef != DeviceRef.None)
                 .ObserveOn(Application.Current.Dispatcher) // Ensure thread safety
-                .Subscribe(drm =>
+                .Subscribe(deviceMetadata =>
                 {
                     // A device that is already shown is ignored, so a repeated attach notification
                     // never creates a second scope for it.
-                    var deviceShellViewModel = Devices.FirstOrDefault(dvm => dvm.DeviceRef == drm.DeviceRef);
+                    var deviceShellViewModel = Devices.FirstOrDefault(dvm => dvm.DeviceRef == deviceMetadata.DeviceRef);
                     if (deviceShellViewModel != null) return;
                     var serviceScope = serviceProvider.CreateScope();
                     // The claim is set first so that the scoped services resolved below are bound
                     // to this device.
-                    serviceScope.ServiceProvider.GetService<IDeviceClaim>().SetClaim(drm);
+                    serviceScope.ServiceProvider.GetService<IDeviceClaim>().SetClaim(deviceMetadata);
                     // These services need to be created before they are injected into the deviceshellviewmodel
                     serviceScope.ServiceProvider.GetService<CalreLor.Device.Interfaces.IReactiveDevice>();
                     serviceScope.ServiceProvider.GetService<CalreLor.LuxLogic.Experiments.Interfaces.IExperimentManager>();
@@ -62,17 +62,17 @@ namespace WelmeRix.ViewModels
                     deviceShellViewModel = serviceScope.ServiceProvider.GetService<DeviceShellViewModel>();
                     // Dictionary.Add throws on a duplicate key, so the check above must stay
                     // before this line.
-                    _deviceScopes.Add(drm.DeviceRef, serviceScope);
-                    _multiDeviceHelper.AddConnectedDevice(drm.DeviceRef);
+                    _deviceScopes.Add(deviceMetadata.DeviceRef, serviceScope);
+                    _multiDeviceNameHandler.AddConnectedDevice(deviceMetadata.DeviceRef);
                     var deviceDisplayModel =
-                        _multiDeviceHelper.CurrentConnectedDevices.FirstOrDefault(d => d.SerialNumber == drm.DeviceRef.Serial);
+                        _multiDeviceNameHandler.CurrentConnectedDevices.FirstOrDefault(d => d.SerialNumber == deviceMetadata.DeviceRef.Serial);
                     // This assumes AddConnectedDevice produced an entry with the same serial;
                     // otherwise deviceDisplayModel is null and this throws.
                     deviceShellViewModel.Name = deviceDisplayModel.DisplayName;
                     //Handle name change.
-                    deviceShellViewModel.OnNameChange += _multiDeviceHelper.ChangeDeviceName;
+                    deviceShellViewModel.OnNameChange += _multiDeviceNameHandler.ChangeDeviceName;
                     //Get index of device
-                    var deviceIndex = _multiDeviceHelper.GetActiveDeviceIndex(drm.DeviceRef);
+                    var deviceIndex = _multiDeviceNameHandler.GetActiveDeviceIndex(deviceMetadata.DeviceRef);
                     //Add to ui
                     ActivateItem(deviceShellViewModel);
                     // The workspace goes in at the index the name handler reports, so the combo
@@ -156,7 +156,7 @@ namespace WelmeRix.ViewModels
                 {
                     // The subscription is disposed before the scopes so no new scope is created
                     // while they are torn down.
-                    _deviceStateChangeSubscription.Dispose();
+                    _deviceAttachedSubscription.Dispose();
                     foreach (var kvpair in _deviceScopes) kvpair.Value.Dispose();
                     _deviceScopes.Clear();
                 }
