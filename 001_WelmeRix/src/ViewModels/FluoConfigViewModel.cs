@@ -71,13 +71,13 @@ namespace WelmeRix.ViewModels
                 // LED channel is absent makes First throw.
                 _configManager.CaptureSettings.ToList().ForEach(setting =>
                 {
-                    var selectedChannel = AvailableChannels.First(x => x.LedChannel == setting.LedChannel);
-                    selectedChannel.Exposure = setting.Exposure;
-                    selectedChannel.Gain = setting.Gain;
-                    selectedChannel.Gamma = setting.Gamma;
-                    selectedChannel.Brightness = setting.Brightness;
-                    selectedChannel.FocusOffset = setting.FocusOffset;
-                    selectedChannel.UseInExperiment = setting.UseInExperiment;
+                    var matchingChannel = AvailableChannels.First(x => x.LedChannel == setting.LedChannel);
+                    matchingChannel.Exposure = setting.Exposure;
+                    matchingChannel.Gain = setting.Gain;
+                    matchingChannel.Gamma = setting.Gamma;
+                    matchingChannel.Brightness = setting.Brightness;
+                    matchingChannel.FocusOffset = setting.FocusOffset;
+                    matchingChannel.UseInExperiment = setting.UseInExperiment;
                 });
             }
 
@@ -324,7 +324,7 @@ namespace WelmeRix.ViewModels
             // throws.
             updatedChannels.Select(updatedChannel =>
             {
-                var selectedChannel = AvailableChannels.First(x => x.LedChannel == updatedChannel.LedChannel);
+                var currentChannel = AvailableChannels.First(x => x.LedChannel == updatedChannel.LedChannel);
                 return new FluoChannelModel(
                     updatedChannel.Name,
                     updatedChannel.LedChannel,
@@ -332,28 +332,28 @@ namespace WelmeRix.ViewModels
                     updatedChannel.ImageSize,
                     updatedChannel.ExposureMinimum,
                     updatedChannel.ExposureMaximum,
-                    Constrain(selectedChannel.Exposure, updatedChannel.ExposureMinimum, updatedChannel.ExposureMaximum),
+                    Constrain(currentChannel.Exposure, updatedChannel.ExposureMinimum, updatedChannel.ExposureMaximum),
                     updatedChannel.BrightnessMinimum,
                     updatedChannel.BrightnessMaximum,
                     (int)Constrain(
-                        selectedChannel.Brightness,
+                        currentChannel.Brightness,
                         updatedChannel.BrightnessMinimum,
                         updatedChannel.BrightnessMaximum),
                     updatedChannel.IsGainEnabled,
                     updatedChannel.GainMinimum,
                     updatedChannel.GainMaximum,
-                    (int)Constrain(selectedChannel.Gain, updatedChannel.GainMinimum, updatedChannel.GainMaximum),
+                    (int)Constrain(currentChannel.Gain, updatedChannel.GainMinimum, updatedChannel.GainMaximum),
                     updatedChannel.IsGammaEnabled,
                     updatedChannel.GammaMinimum,
                     updatedChannel.GammaMaximum,
-                    Constrain(selectedChannel.Gamma, updatedChannel.GammaMinimum, updatedChannel.GammaMaximum),
+                    Constrain(currentChannel.Gamma, updatedChannel.GammaMinimum, updatedChannel.GammaMaximum),
                     Constrain(
-                        selectedChannel.FocusOffset,
+                        currentChannel.FocusOffset,
                         updatedChannel.FocusOffsetMinimum,
                         updatedChannel.FocusOffsetMaximum),
                     updatedChannel.FocusOffsetMinimum,
                     updatedChannel.FocusOffsetMaximum,
-                    selectedChannel.UseInExperiment);
+                    currentChannel.UseInExperiment);
             })
                 .ToList()
                 .ForEach(channel =>
