@@ -121,19 +121,19 @@ namespace WelmeRix.Models
     internal static class FluoChannelModelExtensions
     {
         internal static CameraSettings ToCameraSettings(
-            this FluoChannelModel fluoConfigModel,
+            this FluoChannelModel fluoChannelModel,
             DeviceMetadata deviceMetadata)
         {
             // Gamma and UseInExperiment are not passed on, and forceReconfigure is always false.
             return new CameraSettings(
                 deviceMetadata,
-                cameraMode: fluoConfigModel.CameraMode,
-                imageSize: fluoConfigModel.ImageSize,
-                exposure: fluoConfigModel.Exposure,
-                gain: fluoConfigModel.Gain,
-                brightness: fluoConfigModel.Brightness,
-                focusOffset: fluoConfigModel.FocusOffset,
-                ledChannel: fluoConfigModel.LedChannel,
+                cameraMode: fluoChannelModel.CameraMode,
+                imageSize: fluoChannelModel.ImageSize,
+                exposure: fluoChannelModel.Exposure,
+                gain: fluoChannelModel.Gain,
+                brightness: fluoChannelModel.Brightness,
+                focusOffset: fluoChannelModel.FocusOffset,
+                ledChannel: fluoChannelModel.LedChannel,
                 forceReconfigure: false
             );
         }
