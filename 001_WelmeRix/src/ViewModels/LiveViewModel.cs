@@ -97,7 +97,7 @@ namespace WelmeRix.ViewModels
             Subscriptions.Add(_device.State
                 .Where(s => s == DeviceState.Connected)
                 .Subscribe(
-                    info => { SetupFluoUI(uiScheduler); }));
+                    _ => { SetupFluoUI(uiScheduler); }));
         }
 
         public string StartExperimentButtonText { get { return "Start experiment"; } }
@@ -433,14 +433,14 @@ namespace WelmeRix.ViewModels
 
             public IReadOnlyDictionary<LedChannel, (double exposure, int gain, double gamma)> FluoConfigValues { get; }
 
-            public double? GetExposure(LedChannel colorChannel)
-                => FluoConfigValues.TryGetValue(colorChannel, out var value) ? (double?)value.exposure : null;
+            public double? GetExposure(LedChannel ledChannel)
+                => FluoConfigValues.TryGetValue(ledChannel, out var value) ? (double?)value.exposure : null;
 
-            public int? GetGain(LedChannel colorChannel)
-                => FluoConfigValues.TryGetValue(colorChannel, out var value) ? (int?)value.gain : null;
+            public int? GetGain(LedChannel ledChannel)
+                => FluoConfigValues.TryGetValue(ledChannel, out var value) ? (int?)value.gain : null;
 
-            public double? GetGamma(LedChannel colorChannel)
-                => FluoConfigValues.TryGetValue(colorChannel, out var value) ? (double?)value.gamma : null;
+            public double? GetGamma(LedChannel ledChannel)
+                => FluoConfigValues.TryGetValue(ledChannel, out var value) ? (double?)value.gamma : null;
         }
     }
 }
