@@ -295,7 +295,7 @@ namespace CalreLor.LuxService.MessageProcessors
                     }
                     break;
                 case ExperimentMessage expMessage:
-                    if (expMessage.Action == "START")
+                    if (expMessage.Action == ExperimentMessage.ActionTypeStart)
                     {
                         // Reapplies the last focus a client asked for, so the experiment starts at
                         // that focus even if it has since drifted.
@@ -351,7 +351,7 @@ namespace CalreLor.LuxService.MessageProcessors
                                 ));
                         }
                     }
-                    else if (expMessage.Action == "STOP")
+                    else if (expMessage.Action == ExperimentMessage.ActionTypeStop)
                     {
                         // Online runs are closed on the server before the local stop, and this
                         // uses the cached state's id.
@@ -380,11 +380,11 @@ namespace CalreLor.LuxService.MessageProcessors
                     _isLiveStreamRequested = livemessage.Enable;
                     break;
                 case ZoomMessage zoommessage:
-                    if (zoommessage.Action == "IN")
+                    if (zoommessage.Action == ZoomMessage.ActionTypeIn)
                     {
                         _device.ZoomIn();
                     }
-                    else if (zoommessage.Action == "OUT")
+                    else if (zoommessage.Action == ZoomMessage.ActionTypeOut)
                     {
                         _device.ZoomOut();
                     }
