@@ -368,8 +368,8 @@ namespace CalreLor.LuxService.MessageProcessors
                     // focus.
                     _requestedFocus = focusMessage.Value;
                     break;
-                case LiveStreamMessage livemessage:
-                    if (livemessage.Enable)
+                case LiveStreamMessage liveStreamMessage:
+                    if (liveStreamMessage.Enable)
                     {
                         CameraStreamManager.StartStream();
                     }
@@ -377,14 +377,14 @@ namespace CalreLor.LuxService.MessageProcessors
                     {
                         CameraStreamManager.StopStream();
                     }
-                    _isLiveStreamRequested = livemessage.Enable;
+                    _isLiveStreamRequested = liveStreamMessage.Enable;
                     break;
-                case ZoomMessage zoommessage:
-                    if (zoommessage.Action == ZoomMessage.ActionTypeIn)
+                case ZoomMessage zoomMessage:
+                    if (zoomMessage.Action == ZoomMessage.ActionTypeIn)
                     {
                         _device.ZoomIn();
                     }
-                    else if (zoommessage.Action == ZoomMessage.ActionTypeOut)
+                    else if (zoomMessage.Action == ZoomMessage.ActionTypeOut)
                     {
                         _device.ZoomOut();
                     }
