@@ -230,7 +230,6 @@ namespace CalreLor.LuxService.MessageProcessors
                         }
                         _fluoLedTemperatureState = state;
                     }));
-// create a disposable for _isZoomed by using the _device.CurrentCameraSetting
             _subscriptions.Add(
             _device.CurrentCameraSetting
                 .Select(s => s.IsZoomed)
