@@ -82,7 +82,7 @@ namespace CalreLor.LuxService.MessageProcessors
         {
             // When the last client leaves, the stream is stopped and the request flag cleared, so
             // waking from sleep will not restart it.
-            ConcurrentQueueService.OnNoClientsAvilable += StopLiveStream;
+            ConcurrentQueueService.OnNoClientsAvailable += StopLiveStream;
 
             // Initialize builds new managers, so subscriptions must be made after this point or
             // they would watch the discarded instances.
@@ -395,7 +395,7 @@ namespace CalreLor.LuxService.MessageProcessors
 
         public void Unsubscribe()
         {
-            ConcurrentQueueService.OnNoClientsAvilable -= StopLiveStream;
+            ConcurrentQueueService.OnNoClientsAvailable -= StopLiveStream;
             // Stops the stream when unsubscribing, so it does not keep running with no subscriber.
             StopLiveStream();
 

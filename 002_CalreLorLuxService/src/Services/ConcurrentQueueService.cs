@@ -41,7 +41,7 @@ namespace CalreLor.LuxService.Services
         /// <summary>
         /// Event informing subscribers when all clients disconnected from the device.
         /// </summary>
-        public static event HandleNoClients OnNoClientsAvilable;
+        public static event HandleNoClients OnNoClientsAvailable;
 
         /// <summary>
         /// Delegate to handle OnNoClients event.
@@ -109,7 +109,7 @@ namespace CalreLor.LuxService.Services
         {
             if (Interlocked.Decrement(ref ConcurrentQueueService._clientCount) <= 0)
             {
-                OnNoClientsAvilable?.Invoke();
+                OnNoClientsAvailable?.Invoke();
             }
         }
     }
