@@ -75,13 +75,13 @@ namespace CalreLor.LuxService
             {
                 StopInternal();
 
-                var lst = new HttpListener();
-                lst.Prefixes.Add(this._endpointUri.AbsoluteUri);
-                lst.Start();
+                var listener = new HttpListener();
+                listener.Prefixes.Add(this._endpointUri.AbsoluteUri);
+                listener.Start();
 
                 this._logger.Info("Live Stream server HTTP Listener active, waiting for incoming requests");
 
-                this._httpListener = lst;
+                this._httpListener = listener;
                 this._isActive = true;
                 Task.Run(() =>
                 {
@@ -89,7 +89,7 @@ namespace CalreLor.LuxService
                     {
                         try
                         {
-                            var context = lst.GetContext();
+                            var context = listener.GetContext();
                             if (context.Request.IsWebSocketRequest &&
                                 String.Compare(context.Request.Url.LocalPath, EndpointWebSocket,
                                     StringComparison.InvariantCultureIgnoreCase) == 0)
@@ -325,15 +325,15 @@ namespace CalreLor.LuxService
 
             Byte[] prevStreamedImage = null;
 
-            Byte[] im = null;
+            Byte[] latestImage = null;
             
-            var sub = deviceProcessor.CameraStreamManager.CameraImage.Subscribe(img => im = img);
+            var sub = deviceProcessor.CameraStreamManager.CameraImage.Subscribe(img => latestImage = img);
             
             while (this._isActive)
             {
                 try
                 {
-                    var cameraImage = im;
+                    var cameraImage = latestImage;
                     if (cameraImage != null && cameraImage != prevStreamedImage)
                     {
                         using (var ms = new MemoryStream(cameraImage))
