@@ -234,8 +234,7 @@ namespace CalreLor.LuxService
 
                                 case WebSocketMessageType.Binary:
                                     // Binary Message
-                                    var data0 = message.ToArray();
-                                    webSocketSession.ReceiveBinary(new ReadOnlyMemory<Byte>(data0));
+                                    webSocketSession.ReceiveBinary(new ReadOnlyMemory<Byte>(message.ToArray()));
                                     break;
                             }
 
