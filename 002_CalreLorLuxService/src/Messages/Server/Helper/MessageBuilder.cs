@@ -152,14 +152,11 @@ namespace CalreLor.LuxService.Messages.Server.Helper
                 IsPluggedIn = isPluggedIn
             };
 
-        /// <summary>
-        /// The isActive argument goes into IsSleeping.
-        /// </summary>
-        public static SleepChangeMessage BuildSleepChangeMessage(Device.Device.DeviceRef deviceRef, bool isActive)
+        public static SleepChangeMessage BuildSleepChangeMessage(Device.Device.DeviceRef deviceRef, bool isSleeping)
             => new SleepChangeMessage
             {
                 SerialNumber = deviceRef.Serial,
-                IsSleeping = isActive
+                IsSleeping = isSleeping
             };
 
         public static SnapshotTakenMessage BuildSnapshotTakenMessage(Device.Device.DeviceRef deviceRef)
