@@ -141,13 +141,13 @@ namespace CalreLor.LuxService.Services
                 // thread.
                 if (!_isActive)
                 {
-                    var cmpThread = new Thread(ClientMessageProcessor) {Name = nameof(ClientMessageProcessor)};
+                    var clientMessageProcessorThread = new Thread(ClientMessageProcessor) {Name = nameof(ClientMessageProcessor)};
 
                     // Set before the thread starts so that the loop's first check sees true and
                     // does not exit at once.
                     _isActive = true;
-                    cmpThread.Start();
-                    _clientMessageProcessorThread = cmpThread;
+                    clientMessageProcessorThread.Start();
+                    _clientMessageProcessorThread = clientMessageProcessorThread;
 
                     _logger.Info("MessageProcessingService started successfully.");
                 }
