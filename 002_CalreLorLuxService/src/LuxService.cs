@@ -159,7 +159,7 @@ namespace CalreLor.LuxService
         {
             this._serviceProvider?.Dispose();
 
-            var serviceProvider = new ServiceCollection()
+            return new ServiceCollection()
                                   .AddSingleton(this._applicationSettings)
                                   .AddSingleton(this._applicationInformation)
                                   .AddSingleton(this._logger)
@@ -189,7 +189,6 @@ namespace CalreLor.LuxService
                                   .AddScoped<SleepManager>()
 
                                   .BuildServiceProvider();
-            return serviceProvider;
         }
     }
 }
