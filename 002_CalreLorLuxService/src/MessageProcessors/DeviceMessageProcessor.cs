@@ -82,7 +82,7 @@ namespace CalreLor.LuxService.MessageProcessors
         {
             // When the last client leaves, the stream is stopped and the request flag cleared, so
             // waking from sleep will not restart it.
-            ConcurrentQueueService.OnNoClientsAvilable += StopLiveStream;
+            ConcurrentQueueService.OnNoClientsAvailable += StopLiveStream;
 
             // Initialize builds new managers, so subscriptions must be made after this point or
             // they would watch the discarded instances.
@@ -230,7 +230,6 @@ namespace CalreLor.LuxService.MessageProcessors
                         }
                         _fluoLedTemperatureState = state;
                     }));
-// create a disposable for _isZoomed by using the _device.CurrentCameraSetting
             _subscriptions.Add(
             _device.CurrentCameraSetting
                 .Select(s => s.IsZoomed)
@@ -295,7 +294,7 @@ namespace CalreLor.LuxService.MessageProcessors
                     }
                     break;
                 case ExperimentMessage expMessage:
-                    if (expMessage.Action == "START")
+                    if (expMessage.Action == ExperimentMessage.ActionTypeStart)
                     {
                         // Reapplies the last focus a client asked for, so the experiment starts at
                         // that focus even if it has since drifted.
@@ -351,7 +350,7 @@ namespace CalreLor.LuxService.MessageProcessors
                                 ));
                         }
                     }
-                    else if (expMessage.Action == "STOP")
+                    else if (expMessage.Action == ExperimentMessage.ActionTypeStop)
                     {
                         // Online runs are closed on the server before the local stop, and this
                         // uses the cached state's id.
@@ -368,8 +367,8 @@ namespace CalreLor.LuxService.MessageProcessors
                     // focus.
                     _requestedFocus = focusMessage.Value;
                     break;
-                case LiveStreamMessage livemessage:
-                    if (livemessage.Enable)
+                case LiveStreamMessage liveStreamMessage:
+                    if (liveStreamMessage.Enable)
                     {
                         CameraStreamManager.StartStream();
                     }
@@ -377,14 +376,14 @@ namespace CalreLor.LuxService.MessageProcessors
                     {
                         CameraStreamManager.StopStream();
                     }
-                    _isLiveStreamRequested = livemessage.Enable;
+                    _isLiveStreamRequested = liveStreamMessage.Enable;
                     break;
-                case ZoomMessage zoommessage:
-                    if (zoommessage.Action == "IN")
+                case ZoomMessage zoomMessage:
+                    if (zoomMessage.Action == ZoomMessage.ActionTypeIn)
                     {
                         _device.ZoomIn();
                     }
-                    else if (zoommessage.Action == "OUT")
+                    else if (zoomMessage.Action == ZoomMessage.ActionTypeOut)
                     {
                         _device.ZoomOut();
                     }
@@ -396,7 +395,7 @@ namespace CalreLor.LuxService.MessageProcessors
 
         public void Unsubscribe()
         {
-            ConcurrentQueueService.OnNoClientsAvilable -= StopLiveStream;
+            ConcurrentQueueService.OnNoClientsAvailable -= StopLiveStream;
             // Stops the stream when unsubscribing, so it does not keep running with no subscriber.
             StopLiveStream();
 
